@@ -58,7 +58,7 @@ namespace PelneDex
             new ModuleInfo(typeof(GrappleAim.Plugin), "Grapple Aim",
                 "fentetor.valheim.grappleaim",
                 "The crosshair turns red when the grappling hook would not catch where you aim.", null, true, false, null),
-            new ModuleInfo(typeof(ArrowEffects.Plugin), "Arrow Effects",
+            new ModuleInfo(typeof(HitEffects.Plugin), "Arrow Effects",
                 "fentetor.valheim.arroweffects",
                 "Tone down the effects of fire, poison and frost arrows.", null, true, false, null),
             new ModuleInfo(typeof(FloatingLoot.Plugin), "Floating Loot",

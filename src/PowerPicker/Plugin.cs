@@ -179,7 +179,7 @@ public class Plugin : FentetorModule
         ? "Choose any power whose trophy hangs on its boss stone. The others are greyed out."
         : "Boss stones not loaded here: the stones you have used before count.",
       Width, Height, $"{_key.Value}: open and close      Esc: close", RowHeight,
-      header: 26f + 14f + 40f + 28f);
+      listTop: 26f + 14f + 40f + 28f);
 
     if (window == null)
       return;

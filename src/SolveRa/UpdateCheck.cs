@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
-using Jotunn.Managers;
 using Object = UnityEngine.Object;
 using UnityEngine.Networking;
 

@@ -1,0 +1,6 @@
+// Stand-in for the game's PlayerStatType: the player statistics counted in the profile.
+public enum PlayerStatType
+{
+    Deaths,
+    SetGuardianPower,
+}

@@ -1,0 +1,21 @@
+// Stand-in for the game's Terminal: the base of the chat and the console, a window with a text
+// box that has the focus or not.
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    protected bool m_visible;
+    protected bool m_focused;
+
+    public virtual void SetVisible(bool visible)
+    {
+        m_visible = visible;
+        if (!visible) m_focused = false;
+    }
+
+    public void SetFocus(bool focused)
+    {
+        m_focused = focused;
+        if (focused) m_visible = true;
+    }
+}

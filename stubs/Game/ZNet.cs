@@ -1,0 +1,23 @@
+// Stand-in for the game's ZNet: the network time (seconds, advanced each frame, settable).
+using System;
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+
+    private double m_netTime = 86400.0; // the world clock starts on day 1
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    private void Update() => m_netTime += Time.deltaTime;
+
+    public void SetNetTime(double time) => m_netTime = time;
+    public double GetTimeSeconds() => m_netTime;
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
+}

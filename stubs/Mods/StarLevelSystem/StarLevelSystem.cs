@@ -1,0 +1,137 @@
+// Stand-in for Star Level System (MidnightsFX.StarLevelSystem): the plugin, its settings
+// (StarLevelSystem.common.ValConfig), the star roll (StarLevelSystem.modules.LevelSystem) and its
+// damage factor per star.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using StarLevelSystem.common;
+using StarLevelSystem.modules.LevelSystem;
+using UnityEngine;
+
+namespace StarLevelSystem
+{
+    [BepInPlugin("MidnightsFX.StarLevelSystem", "Star Level System", "0.9.0")]
+    public class StarLevelSystem : BaseUnityPlugin
+    {
+        void Awake()
+        {
+            ValConfig.Bind(Config);
+            new Harmony("MidnightsFX.StarLevelSystem").PatchAll(typeof(LevelDamage));
+        }
+
+        // Each star adds EnemyDamageLevelMultiplier to the attack's damage factor.
+        [HarmonyPatch(typeof(Attack), "GetLevelDamageFactor")]
+        static class LevelDamage
+        {
+            static bool Prefix(Humanoid ___m_character, ref float __result)
+            {
+                var stars = ___m_character != null ? Mathf.Max(0, ___m_character.GetLevel() - 1) : 0;
+                __result = 1f + ValConfig.EnemyDamageLevelMultiplier.Value * stars;
+                return false;
+            }
+        }
+    }
+}
+
+namespace StarLevelSystem.common
+{
+    public static class ValConfig
+    {
+        public static ConfigEntry<int> MaxLevel;
+        public static ConfigEntry<string> LevelupChances, BiomeLevelupChances, CreatureLevelupChances, BossLevelupChances;
+        public static ConfigEntry<float> DistanceLevelupBonus;
+        public static ConfigEntry<float> EnemyDamageLevelMultiplier;
+        public static ConfigEntry<bool> ScaleAllLootByLevel;
+        public static ConfigEntry<string> LootDropCalculationType;
+        public static ConfigEntry<float> PerLevelLootScale, ChanceBaseChancePerLevel, PerLevelLootChanceScale;
+
+        internal static void Bind(ConfigFile config)
+        {
+            MaxLevel = config.Bind("LevelSystem", "MaxLevel", 6, "Highest creature level (stars + 1).");
+            LevelupChances = config.Bind("LevelSystem", "LevelupChances", "20, 8, 2.5",
+                "Chance (%) of a creature having at least 1, 2, 3, ... stars.");
+            BiomeLevelupChances = config.Bind("LevelSystem", "BiomeLevelupChances", "Plains: 25, 10, 4; Mistlands: 30, 12, 5",
+                "Chances per biome, as 'Biome: chances; ...'; other biomes use LevelupChances.");
+            CreatureLevelupChances = config.Bind("LevelSystem", "CreatureLevelupChances", "",
+                "Chances per creature prefab, as 'Name: chances; ...'; they win over the biome's.");
+            BossLevelupChances = config.Bind("LevelSystem", "BossLevelupChances", "10, 3", "Chances (%) of a boss's stars.");
+            DistanceLevelupBonus = config.Bind("LevelSystem", "DistanceLevelupBonus", 0.1f,
+                "Chances grow by this share per 1000 m from the world's centre.");
+            EnemyDamageLevelMultiplier = config.Bind("LevelSystem", "EnemyDamageLevelMultiplier", 0.1f, "Damage added per star.");
+            ScaleAllLootByLevel = config.Bind("Loot", "ScaleAllLootByLevel", true, "Scale every drop's amount by the creature's level.");
+            LootDropCalculationType = config.Bind("Loot", "LootDropCalculationType", "Linear", "Linear, Exponential or ChancePerLevel.");
+            PerLevelLootScale = config.Bind("Loot", "PerLevelLootScale", 1f, "Loot factor per level.");
+            ChanceBaseChancePerLevel = config.Bind("Loot", "ChanceBaseChancePerLevel", 1f, "ChancePerLevel: base drop chance factor.");
+            PerLevelLootChanceScale = config.Bind("Loot", "PerLevelLootChanceScale", 0.25f, "ChancePerLevel: drop chance factor added per level.");
+        }
+
+        // "20, 8, 2.5" gives {1: 20, 2: 8, 3: 2.5, 4: 0}: the chance (%) of at least that many stars.
+        internal static SortedDictionary<int, float> Table(string chances)
+        {
+            var table = new SortedDictionary<int, float>();
+            foreach (var part in chances.Split(','))
+                if (float.TryParse(part.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var chance))
+                    table[table.Count + 1] = chance;
+            table[table.Count + 1] = 0f;
+            return table;
+        }
+
+        // The table that "Name: chances; ..." gives for one name, or null.
+        internal static SortedDictionary<int, float> Table(string perName, string name) =>
+            perName.Split(';').Select(e => e.Split(':')).Where(e => e.Length == 2 && e[0].Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
+                .Select(e => Table(e[1])).FirstOrDefault();
+    }
+}
+
+namespace StarLevelSystem.modules.LevelSystem
+{
+    public static class ConditionalScaleSystem
+    {
+        public static SortedDictionary<int, float> GetConditionalLevelupChance(Heightmap.Biome biome, string creatureName) =>
+            ValConfig.Table(ValConfig.CreatureLevelupChances.Value, creatureName)
+            ?? ValConfig.Table(ValConfig.BiomeLevelupChances.Value, biome.ToString())
+            ?? ValConfig.Table(ValConfig.LevelupChances.Value);
+    }
+
+    public static class LevelSelection
+    {
+        public static int GetMaxCreatureLevel(Character character) => Mathf.Max(1, ValConfig.MaxLevel.Value);
+
+        public static SortedDictionary<int, float> DetermineLevelupChance(Heightmap.Biome biome, string creatureName, Vector3 position,
+            bool isBoss, float levelupBonus, out float chanceFactor)
+        {
+            chanceFactor = 1f + levelupBonus + ValConfig.DistanceLevelupBonus.Value * new Vector2(position.x, position.z).magnitude / 1000f;
+            return isBoss ? ValConfig.Table(ValConfig.BossLevelupChances.Value)
+                : ConditionalScaleSystem.GetConditionalLevelupChance(biome, creatureName);
+        }
+
+        // The override, else the level the ZDO keeps, else a roll (one number against each star's
+        // chance), capped at the creature's maximum; kept in the ZDO and set on the character.
+        public static int DetermineLevel(Character character, ZDO cZDO, Heightmap.Biome biome, int leveloverride, bool allowRoll, float levelupBonus = 0f)
+        {
+            var level = 1;
+            var stored = cZDO != null ? cZDO.GetInt(ZDOVars.s_level, 0) : 0;
+            if (leveloverride > 0) level = leveloverride;
+            else if (stored > 0) level = stored;
+            else if (allowRoll)
+            {
+                var chances = DetermineLevelupChance(biome, Utils.GetPrefabName(character.gameObject), character.transform.position,
+                    character.IsBoss(), levelupBonus, out var factor);
+                var roll = UnityEngine.Random.value * 100f;
+                foreach (var star in chances)
+                {
+                    if (roll >= star.Value * factor) break;
+                    level = star.Key + 1;
+                }
+                level = Mathf.Min(level, GetMaxCreatureLevel(character));
+            }
+            cZDO?.Set(ZDOVars.s_level, level);
+            character.SetLevel(level);
+            return level;
+        }
+    }
+}
