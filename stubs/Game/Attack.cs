@@ -6,7 +6,7 @@ using UnityEngine;
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile, Area, None }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";

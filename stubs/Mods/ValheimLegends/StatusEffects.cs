@@ -22,13 +22,27 @@ namespace ValheimLegends
         public SE_Surge() { name = "SE_VL_Surge"; m_name = "Surge"; m_ttl = 10f; }
     }
 
-    // The Enchanter's charm on a creature; its caster is the summoner.
+    // The Enchanter's charm: the creature counts as tame until it ends; its caster is the summoner.
     public class SE_Charm : StatusEffect
     {
         public static float m_baseTTL = 30f;
         public Character summoner;
+        bool m_wasTamed;
 
         public SE_Charm() { name = "SE_VL_Charm"; m_name = "Charm"; m_ttl = m_baseTTL; }
+
+        public override void Setup(Character character)
+        {
+            base.Setup(character);
+            m_wasTamed = character.IsTamed();
+            character.SetTamed(true);
+        }
+
+        public override void Stop()
+        {
+            base.Stop();
+            if (m_character != null) m_character.SetTamed(m_wasTamed);
+        }
     }
 
     // Zone Charge's buff of one biome.
