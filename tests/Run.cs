@@ -43,6 +43,32 @@ namespace Tests
             }
         }
 
+        // The world as a loaded game has it (network, scene, zones, object database, HUD) and the
+        // local player, spawned. Prefabs live under the inactive Prefabs object.
+        protected GameObject Prefabs;
+
+        protected Player World()
+        {
+            new ZDOMan(1L);
+            var game = new GameObject("_GameMain");
+            game.AddComponent<ZNet>();
+            game.AddComponent<ZNetScene>();
+            game.AddComponent<ZoneSystem>();
+            game.AddComponent<ObjectDB>();
+            game.AddComponent<Hud>();
+            game.AddComponent<MessageHud>();
+            Prefabs = new GameObject("Prefabs");
+            Prefabs.SetActive(false);
+            var go = new GameObject("Player");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Skills>();
+            go.AddComponent<VisEquipment>();
+            var player = go.AddComponent<Player>();
+            player.SetLocalPlayer();
+            player.OnSpawned();
+            return player;
+        }
+
         // The switch of a sub-mod in the host's config.
         protected BepInEx.Configuration.ConfigEntry<bool> Switch(string title)
         {
