@@ -20,7 +20,23 @@ namespace StarLevelSystem
         void Awake()
         {
             ValConfig.Bind(Config);
-            new Harmony("MidnightsFX.StarLevelSystem").PatchAll(typeof(LevelDamage));
+            var harmony = new Harmony("MidnightsFX.StarLevelSystem");
+            harmony.PatchAll(typeof(LevelDamage));
+            harmony.PatchAll(typeof(CreatureLevel));
+        }
+
+        // A creature coming into the world gets its level (kept or rolled where it stands), then it
+        // is set on the creature and so stored in its ZDO.
+        [HarmonyPatch(typeof(Character), "Awake")]
+        static class CreatureLevel
+        {
+            static void Postfix(Character __instance)
+            {
+                if (__instance.IsPlayer()) return;
+                var zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
+                var biome = Heightmap.FindBiome(__instance.transform.position);
+                __instance.SetLevel(LevelSelection.DetermineLevel(__instance, zdo, biome, 0, zdo == null || zdo.IsOwner()));
+            }
         }
 
         // Each star adds EnemyDamageLevelMultiplier to the attack's damage factor.
@@ -110,7 +126,7 @@ namespace StarLevelSystem.modules.LevelSystem
         }
 
         // The override, else the level the ZDO keeps, else a roll (one number against each star's
-        // chance), capped at the creature's maximum; kept in the ZDO and set on the character.
+        // chance), capped at the creature's maximum. The caller sets it on the character (and ZDO).
         public static int DetermineLevel(Character character, ZDO cZDO, Heightmap.Biome biome, int leveloverride, bool allowRoll, float levelupBonus = 0f)
         {
             var level = 1;
@@ -129,8 +145,6 @@ namespace StarLevelSystem.modules.LevelSystem
                 }
                 level = Mathf.Min(level, GetMaxCreatureLevel(character));
             }
-            cZDO?.Set(ZDOVars.s_level, level);
-            character.SetLevel(level);
             return level;
         }
     }
