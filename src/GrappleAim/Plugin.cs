@@ -97,7 +97,13 @@ namespace GrappleAim
                 _harmony.Patch(retrieve, prefix: new HarmonyMethod(typeof(Plugin), nameof(NoArrowForHooks)));
         }
 
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        // Stopping gives a crosshair this mod coloured its own colour back.
+        private void OnDestroy()
+        {
+            _harmony?.UnpatchSelf();
+            if (_colored && Hud.instance != null && Hud.instance.m_crosshair != null) Hud.instance.m_crosshair.color = VanillaCrosshair;
+            _colored = false;
+        }
 
         private void LateUpdate()
         {
