@@ -87,19 +87,27 @@ namespace Tests
         }
 
         [Fact]
-        public void InstantLootSwitchedOffLeavesTheGamesTimingRangeAndMessages()
+        public void InstantLootSwitchedOffFreesHeldLootAndLeavesTheGamesTimingRangeAndMessages()
         {
             Start();
-            Switch("Instant Loot").Value = false;
             var player = World();
+            var scraps = Item("Scraps", "Leather scraps");
+            Kill(Vector3.zero, (scraps, 3));
+            Frames(5);
+            Switch("Instant Loot").Value = false;
+            Frames(1);
             Assert.Equal(2f, player.m_autoPickupRange);
-            var body = Kill(Vector3.zero, (Item("Scraps", "Leather scraps"), 3));
+            Set("Instant Loot - 2 - Pickup", "Auto-pickup range (m)", 5f);
+            Assert.Equal(2f, player.m_autoPickupRange);
+            Frames(1);
+            Assert.Equal(3, MessageHud.instance.m_topLeftMessages.Count(m => m == "$msg_added Leather scraps"));
+            var body = Kill(Vector3.forward, (scraps, 3));
             Frames(390);
-            Assert.Empty(player.GetInventory().GetAllItems());
+            Assert.Equal(3, player.GetInventory().GetAllItems().Count);
             Frames(20);
             Assert.False(body);
-            Assert.Equal(3, player.GetInventory().GetAllItems().Count);
-            Assert.Equal(3, MessageHud.instance.m_topLeftMessages.Count(m => m == "$msg_added Leather scraps"));
+            Assert.Equal(6, player.GetInventory().GetAllItems().Count);
+            Assert.Equal(6, MessageHud.instance.m_topLeftMessages.Count(m => m == "$msg_added Leather scraps"));
             Assert.Empty(Labels());
         }
 
@@ -143,6 +151,7 @@ namespace Tests
             var scraps = Item("Scraps", "Leather scraps");
             var empty = Kill(new Vector3(0f, 0f, 10f));
             Kill(Vector3.zero, (hook, 1), (scraps, 1));
+            Kill(Vector3.back, (scraps, 2)).GetComponent<ZNetView>().GetZDO().SetOwner(2L);
             var placed = Object.Instantiate(scraps).GetComponent<ItemDrop>();
             Assert.True(placed.m_autoPickup);
             Frames(100);

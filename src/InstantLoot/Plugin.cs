@@ -116,8 +116,8 @@ namespace InstantLoot
             FeedOutlineColor = Config.Bind("3 - Pickup list", "Outline color", Color.black,
                 "Color of the text edge (fully transparent = no edge).");
 
-            _pickupRange.SettingChanged += (_, _) => ApplyRange(Player.m_localPlayer);
-            Enabled.SettingChanged += (_, _) => ApplyRange(Player.m_localPlayer);
+            _pickupRange.SettingChanged += RangeChanged;
+            Enabled.SettingChanged += RangeChanged;
 
             if (gameObject.GetComponent<PickupFeed>() == null)
                 gameObject.AddComponent<PickupFeed>();
@@ -218,6 +218,19 @@ namespace InstantLoot
         private static void Spawned(Player __instance)
         {
             if (__instance == Player.m_localPlayer) ApplyRange(__instance);
+        }
+
+        private static void RangeChanged(object sender, System.EventArgs e) => ApplyRange(Player.m_localPlayer);
+
+        // Switched off: the game's range comes back and held loot is released.
+        private void OnDestroy()
+        {
+            _pickupRange.SettingChanged -= RangeChanged;
+            Enabled.SettingChanged -= RangeChanged;
+            if (Player.m_localPlayer != null && _vanillaRange >= 0f) Player.m_localPlayer.m_autoPickupRange = _vanillaRange;
+            foreach (var item in Waiting) if (item != null) item.m_autoPickup = true;
+            Waiting.Clear();
+            WaitUntil.Clear();
         }
 
         private static void ApplyRange(Player player)
