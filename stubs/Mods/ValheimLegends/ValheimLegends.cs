@@ -33,6 +33,7 @@ namespace ValheimLegends
             var harmony = new Harmony(HarmonyId);
             foreach (var hooks in new[] { typeof(VL_Damage_Patch), typeof(VL_Player_Update), typeof(VL_IsSkillValid), typeof(VL_GetSkillDef) })
                 harmony.PatchAll(hooks);
+            abilitiesStatus = null;
             if (Player.m_localPlayer != null) BuildAbilityBar();
         }
 
@@ -63,7 +64,9 @@ namespace ValheimLegends
                 if (attacker.IsPlayer() && attacker != __instance
                     && attacker.GetSEMan().GetStatusEffects().OfType<SE_Monk>().FirstOrDefault() is SE_Monk monk)
                     monk.hitCount = Mathf.Min(monk.hitCount + 1, SE_Monk.maxChi);
-                return true;
+                // A charmed creature is spared by its summoner's side.
+                var charm = __instance.GetSEMan().GetStatusEffects().OfType<SE_Charm>().FirstOrDefault();
+                return charm == null || charm.summoner.GetFaction() != attacker.GetFaction();
             }
         }
 
