@@ -163,6 +163,8 @@ public class Plugin : FentetorModule
         _opacity.SettingChanged += OnStrengthChanged;
         _brightness.SettingChanged += OnStrengthChanged;
         _size.SettingChanged += OnStrengthChanged;
+        // Hit Effects and Arrow Effects share these statics: what was worked out under the other's settings is stale.
+        _version++;
 
         PatchModule(typeof(Plugin));
     }

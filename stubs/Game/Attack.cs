@@ -90,8 +90,9 @@ public class Attack
             hit.m_point = point;
             hit.m_dir = to.normalized;
             target.Damage(hit);
-            m_weapon.m_shared.m_hitEffect.Create(point, Quaternion.identity);
-            m_hitEffect.Create(point, Quaternion.identity);
+            // The attacker's id: only its own gamepad rumbles with the hit.
+            m_weapon.m_shared.m_hitEffect.Create(point, Quaternion.identity, null, 1f, -1, m_character.GetZDOID());
+            m_hitEffect.Create(point, Quaternion.identity, null, 1f, -1, m_character.GetZDOID());
         }
     }
 

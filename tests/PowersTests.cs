@@ -1,0 +1,301 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static UnityEngine.ParticleSystem;
+
+namespace Tests
+{
+    // Marks the copies of an effect prefab as they are made, so a run can look at them.
+    public class Made : MonoBehaviour
+    {
+        internal static readonly List<GameObject> All = new List<GameObject>();
+        void Awake() => All.Add(gameObject);
+    }
+
+    public class PowersTests : Run
+    {
+        static readonly Color Red = new Color(0.8f, 0.4f, 0.2f, 0.8f);
+        SE_Burning _burning;
+        GameObject _sword, _arrow, _bomb;
+        Humanoid _boar;
+        InventoryGui _inv;
+
+        public PowersTests() => Made.All.Clear();
+
+        void Set<T>(string section, string key, T value)
+        {
+            Assert.True(Host.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
+            entry.Value = value;
+        }
+
+        GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Prefabs.transform);
+            return go;
+        }
+
+        // An effect prefab: one particle system of Red at size 2.
+        GameObject Effect(string name)
+        {
+            var go = Prefab(name);
+            go.AddComponent<Made>();
+            var main = go.AddComponent<ParticleSystem>().main;
+            main.startColor = Red;
+            main.startSize = 2f;
+            return go;
+        }
+
+        static EffectList List(GameObject prefab, bool attach = false) =>
+            new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab, m_attach = attach } } };
+
+        static GameObject Last(string name) => Made.All.Last(g => g && g.name == name + "(Clone)");
+        static MainModule Main(GameObject go) => go.GetComponentInChildren<ParticleSystem>().main;
+
+        static void Is(Color want, Color got) =>
+            Assert.True(Mathf.Abs(want.r - got.r) + Mathf.Abs(want.g - got.g) + Mathf.Abs(want.b - got.b) + Mathf.Abs(want.a - got.a) < 1e-4f, want + " != " + got);
+
+        // The first particle system of the effect's newest copy: Red with alpha x a, rgb x l, size x s.
+        static void Look(string effect, float a, float l = 1f, float s = 1f)
+        {
+            var main = Main(Last(effect));
+            Is(new Color(Red.r * l, Red.g * l, Red.b * l, Red.a * a), main.startColor.color);
+            Assert.Equal(2f * s, main.startSize.constant, 4);
+        }
+
+        // The world with burning, a sword, a boar, a player who bleeds, a fire arrow and a bomb.
+        Player HitWorld()
+        {
+            var player = World();
+            _burning = ScriptableObject.CreateInstance<SE_Burning>();
+            _burning.name = "Burning";
+            _burning.m_ttl = 5f;
+            _burning.m_startEffects = List(Effect("Flames"), true);
+            ObjectDB.instance.m_StatusEffects.Add(_burning);
+            _sword = Prefab("SwordIron");
+            var shared = _sword.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            shared.m_hitEffect = List(Effect("Sparks"));
+            shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
+            shared.m_attack.m_attackRange = 6f;
+            ObjectDB.instance.m_items.Add(_sword);
+            var go = new GameObject("Boar");
+            go.transform.position = new Vector3(0f, 0f, 5f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>().center = Vector3.up;
+            _boar = go.AddComponent<Humanoid>();
+            _boar.m_health = 1000f;
+            _boar.m_hitEffects = List(Effect("Blood"), true);
+            player.m_hitEffects = List(Effect("PlayerBlood"), true);
+            _arrow = Prefab("ArrowFire");
+            _arrow.AddComponent<Projectile>().m_hitEffects = List(Effect("ArrowHit"));
+            _bomb = Prefab("Bomb");
+            _bomb.AddComponent<Aoe>().m_hitEffects = List(Effect("Blast"));
+            return player;
+        }
+
+        static void Hit(Character target)
+        {
+            var hit = new HitData { m_point = target.GetCenterPoint() };
+            hit.m_damage.m_blunt = 1f;
+            target.Damage(hit);
+        }
+
+        static void Burn(Character target)
+        {
+            target.GetSEMan().RemoveStatusEffect("Burning".GetStableHashCode());
+            target.GetSEMan().AddStatusEffect("Burning".GetStableHashCode());
+        }
+
+        void Swing(Humanoid attacker, Vector3 look)
+        {
+            attacker.EquipItem(_sword.GetComponent<ItemDrop>().m_itemData);
+            attacker.SetLookDir(look);
+            Assert.True(attacker.StartAttack(null, false));
+        }
+
+        // A fire arrow from the player into the boar, then a bomb going off on it.
+        void ShootAndBlast(Player player)
+        {
+            var arrow = Object.Instantiate(_arrow, player.transform.position + Vector3.up, Quaternion.identity);
+            arrow.GetComponent<Projectile>().Setup(player, new Vector3(0f, 0f, 50f), 0f, null, null, null);
+            var bomb = Object.Instantiate(_bomb, _boar.GetCenterPoint(), Quaternion.identity);
+            bomb.GetComponent<Aoe>().Setup(player, Vector3.zero, 0f, null, null, null);
+            Frames(10);
+        }
+
+        [Fact]
+        public void HitEffectsFadeEveryKindOfCombatEffect()
+        {
+            File.WriteAllText(CfgPath, "[0 - Sub-mods]\nArrow Effects = false\n");
+            Start();
+            var player = HitWorld();
+            Set("Hit Effects - 1 - Strength", "Brightness (%)", 50);
+            Set("Hit Effects - 1 - Strength", "Size (%)", 50);
+            Burn(_boar);
+            Look("Flames", 0.35f, 0.5f, 0.5f);
+            Assert.Same(_boar.transform, Last("Flames").transform.parent);
+            Hit(_boar);
+            Look("Blood", 0.35f, 0.5f, 0.5f);
+            Swing(player, Vector3.forward);
+            Look("Sparks", 0.35f, 0.5f, 0.5f);
+            ShootAndBlast(player);
+            Look("ArrowHit", 0.35f, 0.5f, 0.5f);
+            Look("Blast", 0.35f, 0.5f, 0.5f);
+
+            Switch("Hit Effects").Value = false;
+            Burn(_boar);
+            Hit(_boar);
+            ShootAndBlast(player);
+            foreach (var name in new[] { "Flames", "Blood", "ArrowHit", "Blast" }) Look(name, 1f);
+        }
+
+        [Fact]
+        public void ArrowEffectsFadeUnderTheirOwnSettings()
+        {
+            File.WriteAllText(CfgPath, "[0 - Sub-mods]\nHit Effects = false\n");
+            Start();
+            var player = HitWorld();
+            Set("Arrow Effects - 1 - Strength", "Opacity (%)", 60);
+            ShootAndBlast(player);
+            Burn(_boar);
+            Look("ArrowHit", 0.6f);
+            Look("Flames", 0.6f);
+            Switch("Arrow Effects").Value = false;
+            ShootAndBlast(player);
+            Look("ArrowHit", 1f);
+        }
+
+        [Fact]
+        public void KindsSwitchedOffAndPlayersKeepTheGamesEffects()
+        {
+            Start();
+            var player = HitWorld();
+            const string which = "Hit Effects - 2 - Which effects";
+            Set(which, "Status effects on creatures", false);
+            Set(which, "Projectile impacts", false);
+            Burn(_boar);
+            Hit(_boar);
+            ShootAndBlast(player);
+            Look("Flames", 1f);
+            Look("Blood", 0.35f);
+            Look("ArrowHit", 1f);
+            Look("Blast", 0.35f);
+
+            // On the player: the burning, the bursts and a wild creature's blows, only with Also on players.
+            Set(which, "Status effects on creatures", true);
+            foreach (bool onPlayers in new[] { false, true })
+            {
+                Set(which, "Also on players", onPlayers);
+                float alpha = onPlayers ? 0.35f : 1f;
+                Burn(player);
+                Hit(player);
+                Swing(_boar, Vector3.back);
+                Frames(1);
+                Look("Flames", alpha);
+                Look("PlayerBlood", alpha);
+                Look("Sparks", alpha);
+            }
+        }
+
+        [Fact]
+        public void SettingsChangedAfterAnEffectWasWorkedOutApplyToTheNextOne()
+        {
+            File.WriteAllText(CfgPath, "[0 - Sub-mods]\nHit Effects = false\n\n[Hit Effects - 1 - Strength]\nOpacity (%) = 80\n");
+            Start();
+            HitWorld();
+            Burn(_boar);
+            Look("Flames", 0.35f);
+            Set("Arrow Effects - 1 - Strength", "Opacity (%)", 60);
+            Burn(_boar);
+            Look("Flames", 0.6f);
+            // Hit Effects starting beside Arrow Effects brings its own strength.
+            Switch("Hit Effects").Value = true;
+            Burn(_boar);
+            Look("Flames", 0.8f);
+            Set("Hit Effects - 1 - Strength", "Opacity (%)", 100);
+            Burn(_boar);
+            Look("Flames", 1f);
+        }
+
+        [Fact]
+        public void ThreeDSizesAndEveryGradientModeAreFaded()
+        {
+            Start();
+            HitWorld();
+            Set("Hit Effects - 1 - Strength", "Brightness (%)", 50);
+            Set("Hit Effects - 1 - Strength", "Size (%)", 50);
+            var gradient = new Gradient();
+            gradient.SetKeys(new[] { new GradientColorKey(Red, 0f), new GradientColorKey(Color.white, 1f) },
+                new[] { new GradientAlphaKey(0.8f, 0f), new GradientAlphaKey(0.4f, 1f) });
+            var modes = new[]
+            {
+                new MinMaxGradient(Red, Color.white), new MinMaxGradient(gradient),
+                new MinMaxGradient(gradient, gradient), new MinMaxGradient(gradient) { mode = ParticleSystemGradientMode.RandomColor },
+            };
+            var effect = Prefab("Frost");
+            effect.AddComponent<Made>();
+            foreach (var mode in modes)
+            {
+                var system = new GameObject("System");
+                system.transform.SetParent(effect.transform);
+                var main = system.AddComponent<ParticleSystem>().main;
+                main.startColor = mode;
+                main.startSize3D = true;
+                main.startSizeX = 1f;
+                main.startSizeY = new MinMaxCurve(2f, 4f);
+                main.startSizeZ = 3f;
+                main.startSize = 5f;
+            }
+            _burning.m_startEffects = List(effect, true);
+            Burn(_boar);
+            var systems = Last("Frost").GetComponentsInChildren<ParticleSystem>().Select(s => s.main).ToArray();
+            Color dim(Color c) => new Color(c.r * 0.5f, c.g * 0.5f, c.b * 0.5f, c.a * 0.35f);
+            Is(dim(Red), systems[0].startColor.colorMin);
+            Is(dim(Color.white), systems[0].startColor.colorMax);
+            Assert.Equal(ParticleSystemGradientMode.RandomColor, systems[3].startColor.mode);
+            foreach (var g in new[] { systems[1].startColor.gradient, systems[2].startColor.gradientMin, systems[2].startColor.gradientMax, systems[3].startColor.gradient })
+            {
+                Is(new Color(0.4f, 0.2f, 0.1f, 0.28f), g.Evaluate(0f));
+                Is(new Color(0.5f, 0.5f, 0.5f, 0.14f), g.Evaluate(1f));
+            }
+            Is(new Color(0.8f, 0.4f, 0.2f, 0.8f), gradient.Evaluate(0f));
+            foreach (var main in systems)
+            {
+                Assert.Equal(0.5f, main.startSizeX.constant, 4);
+                Assert.Equal(1f, main.startSizeY.constantMin, 4);
+                Assert.Equal(2f, main.startSizeY.constantMax, 4);
+                Assert.Equal(1.5f, main.startSizeZ.constant, 4);
+                Assert.Equal(5f, main.startSize.constant, 4);
+            }
+        }
+
+        [Fact]
+        public void NetworkedCopiesFadeAndAreLogged()
+        {
+            Start();
+            HitWorld();
+            Set("Hit Effects - 3 - Troubleshooting", "Log faded effects", true);
+            var frost = ScriptableObject.CreateInstance<SE_Stats>();
+            frost.name = "Frost";
+            var net = Effect("FrostNet");
+            net.AddComponent<ZNetView>();
+            frost.m_tickEffect = List(net);
+            ObjectDB.instance.m_StatusEffects.Add(frost);
+            ZNetScene.instance.m_prefabs.Add(net);
+            var zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "FrostNet".GetStableHashCode());
+            Assert.NotNull(ZNetScene.instance.CreateObject(zdo));
+            Look("FrostNet", 0.35f);
+            Assert.Contains("Faded FrostNet(Clone) (Status)", Log);
+            Set("Hit Effects - 2 - Which effects", "Status effects on creatures", false);
+            ZNetScene.instance.CreateObject(zdo);
+            Look("FrostNet", 1f);
+        }
+    }
+}
