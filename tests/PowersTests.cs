@@ -297,5 +297,227 @@ namespace Tests
             ZNetScene.instance.CreateObject(zdo);
             Look("FrostNet", 1f);
         }
+        // ---- Forsaken powers ----
+
+        const string General = "Passive Forsaken Powers - General";
+        static int Hash(string name) => name.GetStableHashCode();
+        static List<string> Messages => MessageHud.instance.m_topLeftMessages;
+        static string[] Names(SEMan seman) => seman.GetStatusEffects().Select(s => s.name).OrderBy(n => n).ToArray();
+
+        // Each power in the object database, with its trophy and its boss stone (a stand on a networked
+        // stone) in the scene's prefabs, listed last first.
+        void Powers(params string[] names)
+        {
+            foreach (var name in names)
+            {
+                string boss = name.Substring(3);
+                var se = ScriptableObject.CreateInstance<SE_Stats>();
+                se.name = name;
+                se.m_name = "$" + name;
+                se.m_ttl = 300f;
+                se.m_cooldown = 1200f;
+                se.m_startMessage = "start " + name;
+                se.m_stopMessage = "stop " + name;
+                se.m_tooltip = "About " + boss;
+                se.m_staminaRegenMultiplier = 1.5f;
+                ObjectDB.instance.m_StatusEffects.Add(se);
+                Localization.instance.AddWord(name, boss);
+                var trophy = Prefab("Trophy" + boss).AddComponent<ItemDrop>();
+                trophy.m_itemData.m_shared.m_name = boss + " trophy";
+                trophy.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+                ObjectDB.instance.m_items.Add(trophy.gameObject);
+                var stone = Prefab("Stone" + name);
+                stone.AddComponent<ZNetView>();
+                var stand = new GameObject("Stand").AddComponent<ItemStand>();
+                stand.transform.SetParent(stone.transform);
+                stand.m_guardianPower = se;
+                stand.m_supportedItems.Add(trophy);
+                ZNetScene.instance.m_prefabs.Insert(0, stone);
+            }
+        }
+
+        static ItemStand Stone(string power, bool hung)
+        {
+            var stand = Object.Instantiate(ZNetScene.instance.GetPrefab("Stone" + power)).GetComponentInChildren<ItemStand>();
+            stand.SetAttachment(hung ? "Trophy" : null);
+            return stand;
+        }
+
+        [Fact]
+        public void PassivePowersKeepTheChosenPowerOn()
+        {
+            Start();
+            var player = World();
+            Powers("GP_Eikthyr", "GP_TheElder");
+            var seman = player.GetSEMan();
+            player.SetGuardianPower("GP_Eikthyr");
+            player.OnSpawned();
+            Assert.Equal(0f, seman.GetStatusEffect(Hash("GP_Eikthyr")).m_ttl);
+            Assert.False(player.StartGuardianPower());
+            Assert.Equal("Your forsaken power is always on.", Messages.Last());
+            player.GetGuardianPowerHUD(out var se, out float cooldown);
+            Assert.Null(se);
+            Set(General, "Show power icon", true);
+            player.GetGuardianPowerHUD(out se, out cooldown);
+            Assert.Equal(("GP_Eikthyr", 0f), (se.name, cooldown));
+
+            // Chosen at a stone, another takes its place, in silence; lost some other way, it is back within 5 s.
+            Stone("GP_TheElder", true).Interact(player, false, false);
+            Frames(110);
+            Assert.Equal(new[] { "GP_TheElder" }, Names(seman));
+            seman.RemoveStatusEffect(Hash("GP_TheElder"), true);
+            Frames(260);
+            Assert.Equal(new[] { "GP_TheElder" }, Names(seman));
+            Assert.DoesNotContain(Messages, m => m.StartsWith("start") || m.StartsWith("stop"));
+
+            Switch("Passive Forsaken Powers").Value = false;
+            Frames(1);
+            Assert.Empty(seman.GetStatusEffects());
+            Assert.True(player.StartGuardianPower());
+            Assert.Equal(300f, seman.GetStatusEffect(Hash("GP_TheElder")).m_ttl);
+            player.GetGuardianPowerHUD(out se, out cooldown);
+            Assert.Equal(1200f, cooldown);
+        }
+
+        [Fact]
+        public void AllUnlockedCountsEachSourceAndKeepsTheChosenAndTimedPowers()
+        {
+            Start();
+            var player = World();
+            Powers("GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder", "GP_Queen");
+            var seman = player.GetSEMan();
+            seman.AddStatusEffect(Hash("GP_Queen"));
+            player.SetGuardianPower("GP_Moder");
+            player.AddUniqueKey("GP_Eikthyr");
+            ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+            player.Pickup(Object.Instantiate(ObjectDB.instance.GetItemPrefab("TrophyBonemass")));
+            Set(General, "Show power messages", true);
+            Set(General, "Powers", PassivePowers.Plugin.PowerChoice.AllUnlocked);
+            Assert.Equal(new[] { "GP_Eikthyr", "GP_Moder", "GP_Queen" }, Names(seman));
+            Assert.Contains("start GP_Eikthyr", Messages);
+            Set(General, "Unlocked by", PassivePowers.Plugin.UnlockSource.DefeatedBosses);
+            Assert.Equal(new[] { "GP_Moder", "GP_Queen", "GP_TheElder" }, Names(seman));
+            Assert.Contains("stop GP_Eikthyr", Messages);
+            Set(General, "Unlocked by", PassivePowers.Plugin.UnlockSource.PickedUpTrophies);
+            Assert.Equal(new[] { "GP_Bonemass", "GP_Moder", "GP_Queen" }, Names(seman));
+            Assert.Equal(300f, seman.GetStatusEffect(Hash("GP_Queen")).m_ttl);
+        }
+
+        // ---- Power Picker ----
+
+        // The game's panels, menu, camera and session over the world, and the powers in boss order.
+        Player Picker(Player player)
+        {
+            var gui = new GameObject("GUI", typeof(RectTransform));
+            _inv = new GameObject("Inventory", typeof(RectTransform)).AddComponent<InventoryGui>();
+            _inv.transform.SetParent(gui.transform, false);
+            var game = new GameObject("Game");
+            game.AddComponent<Game>();
+            game.AddComponent<Menu>();
+            game.AddComponent<GameCamera>();
+            Powers("GP_Custom", "GP_Fader", "GP_Queen", "GP_Yagluth", "GP_Moder", "GP_Bonemass", "GP_TheElder", "GP_Eikthyr");
+            return player;
+        }
+
+        static void Press(KeyCode key)
+        {
+            Input.PressKey(key);
+            Frames(1);
+        }
+
+        static bool TakesInput() =>
+            (bool)AccessTools.Method(typeof(PlayerController), "TakeInput").Invoke(new GameObject("Controller").AddComponent<PlayerController>(), null);
+
+        Transform Window() => _inv.transform.parent.Find("FentetorCreative_Window");
+        Transform[] Rows() => Window()?.GetComponentInChildren<ScrollRect>().content.Cast<Transform>().ToArray();
+        static string[] Texts(Transform t) => t.GetComponentsInChildren<TextMeshProUGUI>().Select(x => x.text).ToArray();
+
+        [Fact]
+        public void PowerPickerChoosesAPowerWhoseTrophyHangs()
+        {
+            Start();
+            var player = Picker(World());
+            Stone("GP_Eikthyr", true);
+            Stone("GP_TheElder", false);
+            player.AddUniqueKey("GP_TheElder");
+            Press(KeyCode.P);
+            var rows = Rows();
+            Assert.Equal("Forsaken Powers", Texts(Window())[0]);
+            Assert.Equal(new[] { "Eikthyr", "TheElder", "Bonemass", "Moder", "Yagluth", "Queen", "Fader", "Custom" }, rows.Select(r => Texts(r)[0]));
+            Assert.Equal(new[] { "Eikthyr", "Its trophy hangs on the stone: click Choose", "$se_staminaregen <color=orange>+50%</color>", "Choose" }, Texts(rows[0]));
+            Assert.Equal("Not yet: hang the TheElder trophy on its stone", Texts(rows[1])[1]);
+            Assert.Null(rows[1].GetComponentInChildren<Button>());
+
+            // While open: no input, a free cursor, the wheel for the list alone, eased; Escape closes, not opening the menu.
+            Assert.False(TakesInput());
+            Assert.Equal((CursorLockMode.None, true), (ZCursor.LockState, ZCursor.Visible));
+            Input.Scroll(-1f);
+            Frames(1);
+            Assert.Equal(0f, ZInput.GetMouseScrollWheel());
+            var content = (RectTransform)rows[0].parent;
+            Assert.InRange(content.anchoredPosition.y, 1f, 100f);
+            Frames(60);
+            Assert.Equal(104f, content.anchoredPosition.y, 3);
+            Press(KeyCode.Escape);
+            Assert.Null(Window());
+            Assert.False(Menu.IsVisible());
+            Assert.True(TakesInput());
+            Assert.Equal(CursorLockMode.Locked, ZCursor.LockState);
+            Input.Scroll(-1f);
+            Assert.Equal(-1f, ZInput.GetMouseScrollWheel());
+            Press(KeyCode.Escape);
+            Assert.True(Menu.IsVisible());
+            Menu.instance.Hide();
+
+            Press(KeyCode.P);
+            Rows()[0].GetComponentInChildren<Button>().onClick.Invoke();
+            Frames(1);
+            Assert.Equal("GP_Eikthyr", player.GetGuardianPowerName());
+            Assert.Equal(1f, Game.instance.GetPlayerProfile().GetStat(PlayerStatType.SetGuardianPower));
+            Assert.Equal("Forsaken power: Eikthyr", Messages.Last());
+            Assert.Equal(0f, player.GetSEMan().GetStatusEffect(Hash("GP_Eikthyr")).m_ttl);
+            Assert.Equal("Your power now", Texts(Rows()[0])[1]);
+            Press(KeyCode.P);
+            Assert.Null(Window());
+            Switch("Power Picker").Value = false;
+            Press(KeyCode.P);
+            Assert.Null(Window());
+        }
+
+        [Fact]
+        public void WithoutStonesTheUsedOnesCount()
+        {
+            Start();
+            var player = Picker(World());
+            player.AddUniqueKey("GP_TheElder");
+            Press(KeyCode.P);
+            Assert.Contains("Boss stones not loaded here: the stones you have used before count.", Texts(Window()));
+            Assert.Null(Rows()[0].GetComponentInChildren<Button>());
+            Assert.NotNull(Rows()[1].GetComponentInChildren<Button>());
+        }
+
+        [Fact]
+        public void TheWindowNeedsAnInventoryAndClosesWhenAPanelOpensOrThePlayerDies()
+        {
+            Start();
+            var player = World();
+            Press(KeyCode.P);
+            Assert.True(TakesInput());
+            Picker(player);
+            Press(KeyCode.P);
+            _inv.Show(null);
+            Frames(1);
+            Assert.Null(Window());
+            Press(KeyCode.P);
+            Assert.Null(Window());
+            _inv.Hide();
+            Press(KeyCode.P);
+            Assert.NotNull(Window());
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 100f;
+            player.Damage(hit);
+            Frames(2);
+            Assert.Null(Window());
+        }
     }
 }
