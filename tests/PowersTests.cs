@@ -215,10 +215,20 @@ namespace Tests
             Set("Arrow Effects - 1 - Strength", "Opacity (%)", 60);
             Burn(_boar);
             Look("Flames", 0.6f);
-            // Hit Effects starting beside Arrow Effects brings its own strength.
+            // The copy started last, or left running, fades under its own settings.
             Switch("Hit Effects").Value = true;
             Burn(_boar);
             Look("Flames", 0.8f);
+            Switch("Hit Effects").Value = false;
+            Frames(1);
+            Burn(_boar);
+            Look("Flames", 0.6f);
+            Switch("Hit Effects").Value = true;
+            Switch("Arrow Effects").Value = false;
+            Frames(1);
+            Set("Hit Effects - 1 - Strength", "Opacity (%)", 50);
+            Burn(_boar);
+            Look("Flames", 0.5f);
             Set("Hit Effects - 1 - Strength", "Opacity (%)", 100);
             Burn(_boar);
             Look("Flames", 1f);

@@ -91,6 +91,14 @@ public class Plugin : FentetorModule
 
     private void Awake()
     {
+        Bind();
+        PatchModule(typeof(Plugin));
+    }
+
+    // Hit Effects and Arrow Effects run this class under their own titles and share its statics:
+    // the one started last, or the one left running, binds them to its own settings.
+    private void Bind()
+    {
         _instance = this;
 
         _opacity = Config.Bind("1 - Strength",
@@ -163,10 +171,8 @@ public class Plugin : FentetorModule
         _opacity.SettingChanged += OnStrengthChanged;
         _brightness.SettingChanged += OnStrengthChanged;
         _size.SettingChanged += OnStrengthChanged;
-        // Hit Effects and Arrow Effects share these statics: what was worked out under the other's settings is stale.
+        // What was worked out under the other copy's settings is stale.
         _version++;
-
-        PatchModule(typeof(Plugin));
     }
 
     private static void OnStrengthChanged(object sender, EventArgs e)
@@ -176,17 +182,31 @@ public class Plugin : FentetorModule
 
     private void OnDestroy()
     {
-        _opacity.SettingChanged -= OnStrengthChanged;
-        _brightness.SettingChanged -= OnStrengthChanged;
-        _size.SettingChanged -= OnStrengthChanged;
-
         // Anything still in progress belongs to the scene that is being left.
         Impacts.Clear();
         ImpactKinds.Clear();
 
         if (_instance == this)
         {
+            _opacity.SettingChanged -= OnStrengthChanged;
+            _brightness.SettingChanged -= OnStrengthChanged;
+            _size.SettingChanged -= OnStrengthChanged;
             _instance = null;
+        }
+
+        // Both copies patch the same methods, so switching one off took the other's patches too:
+        // the one still running patches again and, when this one held the statics, takes them.
+        foreach (Plugin other in GetComponents<Plugin>())
+        {
+            if (other != this && other.Host != null && other.Host.IsRunning(typeof(Plugin)))
+            {
+                if (_instance == null)
+                {
+                    other.Bind();
+                }
+
+                other.PatchModule(typeof(Plugin));
+            }
         }
     }
 
