@@ -266,6 +266,7 @@ public class PowersTests : Run
             se.name = name;
             (se.m_name, se.m_ttl, se.m_cooldown, se.m_tooltip) = ("$" + name, 300f, 1200f, "About " + boss);
             (se.m_startMessage, se.m_stopMessage, se.m_staminaRegenMultiplier) = ("start " + name, "stop " + name, 1.5f);
+            se.m_icon = Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), Vector2.zero);
             ObjectDB.instance.m_StatusEffects.Add(se);
             Localization.instance.AddWord(name, boss);
             var trophy = Prefab("Trophy" + boss).AddComponent<ItemDrop>();
@@ -392,6 +393,7 @@ public class PowersTests : Run
         Assert.Equal(new[] { "Eikthyr", "Its trophy hangs on the stone: click Choose", "$se_staminaregen <color=orange>+50%</color>", "Choose" }, Texts(rows[0]));
         Assert.Equal("Not yet: hang the TheElder trophy on its stone", Texts(rows[1])[1]);
         Assert.Null(Choose(rows[1]));
+        Assert.Equal(ObjectDB.instance.GetStatusEffect(Hash("GP_Eikthyr")).m_icon, rows[0].Find("Picture").GetComponent<Image>().sprite);
 
         // While open: no input, a free cursor, the wheel for the list alone, eased; Escape closes
         // it without opening the menu. Closed, all is the game's own again.
