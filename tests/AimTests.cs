@@ -144,6 +144,14 @@ namespace Tests
             friend.m_pvp = Me.m_pvp = true;
             Frames(1);
             Assert.Equal(Red, Crosshair); // an enemy now: the hook hits and can't hold
+            friend.m_pvp = Me.m_pvp = false;
+            Frames(1);
+            Assert.Equal(Green, Crosshair);
+            Host.Config.First(e => e.Key.Key == "Color when in range").Value.BoxedValue = false;
+            Frames(1);
+            Me.UnequipItem(hook);
+            Frames(1);
+            Assert.Equal(Vanilla, Crosshair); // the game's colour back
         }
 
         [Fact]
@@ -402,6 +410,11 @@ namespace Tests
             Switch("Quiver Toggle").Value = false;
             Frames(1);
             Assert.Equal(new[] { true, true }, Shown());
+            own.BoxedValue = true;
+            own.BoxedValue = false;
+            Assert.Equal(new[] { true, true }, Shown()); // switched off, its settings hide nothing
+            Switch("Quiver Toggle").Value = true;
+            Assert.Equal(new[] { false, false }, Shown());
         }
     }
 }

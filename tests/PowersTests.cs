@@ -165,11 +165,13 @@ public class PowersTests : Run
         var player = HitWorld();
         Set(Which, "Status effects on creatures", false);
         Set(Which, "Projectile impacts", false);
+        Set("Hit Effects - 3 - Troubleshooting", "Log faded effects", true);
         Burn(_boar);
         Hit(_boar);
         ShootAndBlast(player);
         Networked();
         foreach (var (name, alpha) in new[] { ("Flames", 1f), ("FrostNet", 1f), ("Blood", 0.35f), ("ArrowHit", 1f), ("Blast", 0.35f) }) Look(name, alpha);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Log, @"Faded Blast\(Clone\)")); // both copies on, faded once
 
         // On the player: the burning, the bursts and a wild creature's blows, only with Also on players.
         Set(Which, "Status effects on creatures", true);

@@ -131,7 +131,7 @@ namespace GrappleAim
                 hud.m_crosshair.color = _outOfRangeColor.Value;
             else if (_colorInRange.Value)
                 hud.m_crosshair.color = _inRangeColor.Value;
-            else if (_colored && hud.m_crosshair.color == _outOfRangeColor.Value)
+            else if (_colored && (hud.m_crosshair.color == _outOfRangeColor.Value || hud.m_crosshair.color == _inRangeColor.Value))
                 hud.m_crosshair.color = VanillaCrosshair;
 
             _colored = !_predicted || _colorInRange.Value;

@@ -84,6 +84,8 @@ public class Plugin : FentetorModule
     private static Plugin _instance;
     private static ObjectDB _listsOf;
     private static ZNetScene _networkOf;
+    // Hit Effects and Arrow Effects patch the same methods: one copy holds the patches at a time.
+    private static Plugin _patched;
 
     // Raised when the settings change, so that the effects that are already
     // worked out are redone the next time they appear.
@@ -92,7 +94,11 @@ public class Plugin : FentetorModule
     private void Awake()
     {
         Bind();
-        PatchModule(typeof(Plugin));
+        if (_patched == null)
+        {
+            _patched = this;
+            PatchModule(typeof(Plugin));
+        }
     }
 
     // Hit Effects and Arrow Effects run this class under their own titles and share its statics:
@@ -194,8 +200,13 @@ public class Plugin : FentetorModule
             _instance = null;
         }
 
-        // Both copies patch the same methods, so switching one off took the other's patches too:
-        // the one still running patches again and, when this one held the statics, takes them.
+        // The copy still running takes the patches when this one held them, and the statics when
+        // this one held those.
+        if (_patched == this)
+        {
+            _patched = null;
+        }
+
         foreach (Plugin other in GetComponents<Plugin>())
         {
             if (other != this && other.Host != null && other.Host.IsRunning(typeof(Plugin)))
@@ -205,7 +216,11 @@ public class Plugin : FentetorModule
                     other.Bind();
                 }
 
-                other.PatchModule(typeof(Plugin));
+                if (_patched == null)
+                {
+                    _patched = other;
+                    other.PatchModule(typeof(Plugin));
+                }
             }
         }
     }

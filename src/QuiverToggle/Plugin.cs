@@ -25,8 +25,8 @@ public class Plugin : FentetorModule
                           "The quivers on other players' backs. Off = hidden.");
     // Both settings re-apply to every quiver at once, so a change shows without waiting for Better
     // Archery to rebuild one.
-    _own.SettingChanged += (_, _) => ApplyAll();
-    _others.SettingChanged += (_, _) => ApplyAll();
+    _own.SettingChanged += OnSettingChanged;
+    _others.SettingChanged += OnSettingChanged;
 
     var patches = AccessTools.TypeByName("BetterArchery.Patches");
     var created = patches != null ? AccessTools.Method(patches, "CreateOrUpdateQuiverVisual") : null;
@@ -49,13 +49,18 @@ public class Plugin : FentetorModule
 
   void OnDestroy()
   {
+    _own.SettingChanged -= OnSettingChanged;
+    _others.SettingChanged -= OnSettingChanged;
     if (_instances == null)
       return;
     // On unload every quiver is shown again, so nothing stays hidden once this module is gone.
     foreach (var quiver in _instances().Values)
       if (quiver != null)
         quiver.SetActive(true);
+    _instances = null;
   }
+
+  static void OnSettingChanged(object sender, System.EventArgs e) => ApplyAll();
 
   /// <summary>Better Archery has built or updated a quiver: keep it only where wanted.</summary>
   static void Created(Humanoid __0) => Apply(__0);

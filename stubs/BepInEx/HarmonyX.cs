@@ -1,5 +1,6 @@
 // Stand-in for the two HarmonyX calls that BepInEx ships and Lib.Harmony lacks; both hand on to Lib.Harmony.
 using System;
+using System.Linq;
 
 namespace HarmonyLib
 {
@@ -14,7 +15,8 @@ namespace HarmonyLib
         // Removes every patch made under this instance's id.
         public static void UnpatchSelf(this Harmony harmony)
         {
-            harmony.UnpatchAll(harmony.Id);
+            foreach (var original in harmony.GetPatchedMethods().ToList())
+                harmony.Unpatch(original, HarmonyPatchType.All, harmony.Id);
         }
     }
 }
