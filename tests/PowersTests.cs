@@ -101,9 +101,9 @@ public class PowersTests : Run
         target.GetSEMan().AddStatusEffect("Burning".GetStableHashCode());
     }
 
-    void Swing(Humanoid attacker, Vector3 look)
+    void Swing(Humanoid attacker, Vector3 look, ItemDrop.ItemData sword = null)
     {
-        attacker.EquipItem(_sword.GetComponent<ItemDrop>().m_itemData);
+        attacker.EquipItem(sword ?? _sword.GetComponent<ItemDrop>().m_itemData);
         attacker.SetLookDir(look);
         Assert.True(attacker.StartAttack(null, false));
     }
@@ -131,7 +131,9 @@ public class PowersTests : Run
         Set("Hit Effects - 3 - Troubleshooting", "Log faded effects", true);
         Burn(_boar);
         Hit(_boar);
-        Swing(player, Vector3.forward);
+        var sword = Object.Instantiate(_sword).GetComponent<ItemDrop>(); // dropped, then picked up
+        player.Pickup(sword.gameObject);
+        Swing(player, Vector3.forward, sword.m_itemData);
         ShootAndBlast(player);
         Networked();
         foreach (var name in new[] { "Flames", "Blood", "Sparks", "ArrowHit", "Blast", "FrostNet" }) Look(name, 0.35f, 0.5f, 0.5f);

@@ -95,8 +95,9 @@ public class ItemDrop : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_itemData = m_itemData.Clone();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = prefab;
+        if (prefab != null && prefab != gameObject) m_itemData.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
         s_instances.Add(this);
     }
 
