@@ -184,6 +184,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEnchantedHooksRopeGrowsWithItsFlight()
+        {
+            Play(new[] { "epicloot" });
+            var hook = Hook();
+            hook.m_shared.m_attack.m_attackProjectile.GetComponent<Projectile>().m_spawnOnHit.GetComponent<GrapplingPoint>().m_maxLength = 24f;
+            Wall(30f);
+            (Color, bool) Shoot()
+            {
+                Frames(30);
+                var crosshair = Crosshair;
+                Click();
+                FlyUntilCaught();
+                var point = Caught();
+                Frames(5);
+                bool held = point != null;
+                if (held) Object.Destroy(point.gameObject);
+                return (crosshair, held);
+            }
+            global::EpicLoot.MagicItem.AddEffect(hook, "ModifyGrappleFlightTime", 50f);
+            Assert.Equal((Vanilla, true), Shoot()); // rope 36 m
+            hook.m_customData.Clear();
+            Assert.Equal((Red, false), Shoot());
+        }
+
+        [Fact]
         public void AMiddleClickFiresOnceAndPullsAtOnce()
         {
             Play(new string[0]);

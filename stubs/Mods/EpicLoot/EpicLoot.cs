@@ -1,5 +1,5 @@
 // Stand-in for Epic Loot (randyknapp.mods.epicloot): enchantments kept in an item's m_customData,
-// EpicLoot.API.GetTotalActiveMagicEffectValue, the projectile effects, and the magic loot it rolls
+// EpicLoot.API.GetTotalActiveMagicEffectValue, the projectile effects and an enchanted hook's rope, and the magic loot it rolls
 // for a body whose ZDO carries "characterName" (and "el-lky-rolls").
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,6 +61,16 @@ namespace EpicLoot
             velocity *= 1f + API.GetTotalActiveMagicEffectValue(player, item, "ModifyProjectileSpeed", 0.01f);
             if (__instance.m_spawnOnHit != null && __instance.m_spawnOnHit.GetComponent<GrapplingPoint>() != null)
                 __instance.m_ttl *= 1f + API.GetTotalActiveMagicEffectValue(player, item, "ModifyGrappleFlightTime", 0.01f);
+        }
+
+        // An enchanted hook's rope is as much longer as the hook flies longer and faster.
+        [HarmonyPatch(typeof(GrapplingPoint), nameof(GrapplingPoint.Activate))]
+        [HarmonyPrefix]
+        static void LongerRope(GrapplingPoint __instance, Character character)
+        {
+            if (!(character is Player player) || player.GetCurrentWeapon() is not ItemDrop.ItemData item) return;
+            __instance.m_maxLength *= (1f + API.GetTotalActiveMagicEffectValue(player, item, "ModifyGrappleFlightTime", 0.01f))
+                * (1f + API.GetTotalActiveMagicEffectValue(player, item, "ModifyProjectileSpeed", 0.01f));
         }
     }
 
