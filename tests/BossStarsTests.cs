@@ -111,21 +111,36 @@ namespace Tests
                 neck.SetLevel(2);
                 Random.InitState(3);
                 Assert.Equal(on ? 2 : 0, Trophies(neck));
-                // A 2-star boss: 4 trophies x 1.5^2.
+                // A 2-star boss: 4 trophies x 3 (Star Level System's ScaleAllLootByLevel) x 1.5^2.
                 var bonemass = Spawn("Bonemass", "defeated_bonemass", Trophy(1f, 4, false));
                 bonemass.SetLevel(3);
-                Assert.Equal(on ? 9 : 4, Trophies(bonemass));
+                Assert.Equal(on ? 27 : 12, Trophies(bonemass));
             }
             foreach (string line in new[] {
                 "Bosses defeated: 3/8, star progression: Meadows 5*, BlackForest 4*, Swamp base (3*)",
                 "Star rolls: Meadows [5*]: 1 new creatures: 1* 1 (100%)",
                 "Star roll: boss Dragon level 1 (0*), table base (3*), defeated before: False",
                 "Trophy roll: Neck 1*: Trophy vanilla", "extra roll 0.859 vs 1.000 (total 100",
-                "Trophy roll: boss Bonemass 2*: Trophy 4 x 2.25 = 9 -> 9" })
+                "Trophy roll: boss Bonemass 2*: Trophy 12 x 2.25 = 27 -> 27" })
             {
                 Assert.Contains(line, Log);
             }
             Assert.Equal(1, Log.Split("Star rolls:").Length - 1);
+        }
+
+        [Fact]
+        public void TheTrophyRateMeetsTheChancePerStarOnStarLevelSystemsLootFactor()
+        {
+            Start("starlevels");
+            Meadows();
+            Setting<string>("Trophies", "Trophy chance per star (%)").Value = "10, 15, 20, 45";
+            var wolf = Spawn("Wolf", drop: Trophy(0.05f));
+            wolf.SetLevel(4);
+            Random.InitState(1);
+            var drops = Enumerable.Range(0, 2000).SelectMany(_ => wolf.GetComponent<CharacterDrop>().GenerateDropList()).ToList();
+            // Vanilla 5% x 4 at level 4, the extra roll after a miss bringing it to 45%.
+            Assert.InRange(drops.Count / 2000f, 0.42f, 0.48f);
+            Assert.All(drops, d => Assert.Equal(4, d.Value));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for Star Level System (MidnightsFX.StarLevelSystem): the plugin, its settings
-// (StarLevelSystem.common.ValConfig), the star roll (StarLevelSystem.modules.LevelSystem) and its
-// damage factor per star.
+// (StarLevelSystem.common.ValConfig), the star roll (StarLevelSystem.modules.LevelSystem), its
+// damage factor per star and its loot per level.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +23,7 @@ namespace StarLevelSystem
             var harmony = new Harmony("MidnightsFX.StarLevelSystem");
             harmony.PatchAll(typeof(LevelDamage));
             harmony.PatchAll(typeof(CreatureLevel));
+            harmony.PatchAll(typeof(LevelLoot));
         }
 
         // A creature coming into the world gets its level (kept or rolled where it stands), then it
@@ -37,6 +38,47 @@ namespace StarLevelSystem
                 var biome = Heightmap.FindBiome(__instance.transform.position);
                 __instance.SetLevel(LevelSelection.DetermineLevel(__instance, zdo, biome, 0, zdo == null || zdo.IsOwner()));
             }
+        }
+
+        // A creature's drops by its level, in place of the game's 2^(level - 1): a level multiplied
+        // entry's chance grows by the chance factor, and its amount (every entry's with
+        // ScaleAllLootByLevel, none that raises the chance only) by the loot factor. Runs after other
+        // mods' prefixes, which may change the entries first.
+        [HarmonyPatch(typeof(CharacterDrop), nameof(CharacterDrop.GenerateDropList))]
+        static class LevelLoot
+        {
+            [HarmonyPriority(Priority.Low)]
+            static bool Prefix(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
+            {
+                var character = __instance.GetComponent<Character>();
+                var level = character != null ? character.GetLevel() : 1;
+                __result = new List<KeyValuePair<GameObject, int>>();
+                foreach (var drop in __instance.m_drops)
+                {
+                    if (drop.m_prefab == null) continue;
+                    var chance = drop.m_levelMultiplier ? Mathf.Min(1f, drop.m_chance * ChanceFactor(level)) : drop.m_chance;
+                    if (UnityEngine.Random.value > chance) continue;
+                    var amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+                    if ((drop.m_levelMultiplier || ValConfig.ScaleAllLootByLevel.Value) && !drop.m_levelMultiplierNotAmount)
+                        amount *= Mathf.RoundToInt(LootFactor(level));
+                    if (amount > 0) __result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+                }
+                return false;
+            }
+
+            // Linear: level x PerLevelLootScale; Exponential: (1 + PerLevelLootScale)^(level - 1); rounded, at least 1.
+            static float LootFactor(int level)
+            {
+                if (level <= 1) return 1f;
+                var scale = ValConfig.PerLevelLootScale.Value;
+                var factor = ValConfig.LootDropCalculationType.Value == "Exponential" ? Mathf.Pow(1f + scale, level - 1) : level * scale;
+                return Mathf.Max(1f, Mathf.Round(factor));
+            }
+
+            // ChancePerLevel: ChanceBaseChancePerLevel + PerLevelLootChanceScale x level; else the loot factor.
+            static float ChanceFactor(int level) => ValConfig.LootDropCalculationType.Value == "ChancePerLevel"
+                ? Mathf.Max(1f, ValConfig.ChanceBaseChancePerLevel.Value + ValConfig.PerLevelLootChanceScale.Value * level)
+                : LootFactor(level);
         }
 
         // Each star adds EnemyDamageLevelMultiplier to the attack's damage factor.
