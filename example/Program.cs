@@ -9,7 +9,7 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            if (args.Length == 0)
+            if (args.Length == 0 || args.Skip(1).Any(mod => !Loader.Mods.ContainsKey(mod)))
             {
                 System.Console.Error.WriteLine("usage: example CONFIGDIR [" + string.Join("] [", Loader.Mods.Keys) + "]");
                 return 2;
