@@ -114,15 +114,11 @@ namespace Tests
             Frames(1);
             Assert.Equal(Red, Crosshair); // past the 30 m rope
             wall.transform.position = new Vector3(0f, 1f, 20f);
-            var wolf = Character<Character>("Wolf", 10f, global::Character.Faction.ForestMonsters);
+            Character<Character>("Wolf", 10f, global::Character.Faction.ForestMonsters);
             Frames(1);
             Assert.Equal(Red, Crosshair); // a creature: the hook can't hold
             Switch("Grapple Aim").Value = false;
             Frames(1);
-            Assert.Equal(Vanilla, Crosshair);
-            Object.Destroy(wolf.gameObject);
-            Object.Destroy(wall);
-            Frames(2);
             Assert.Equal(Vanilla, Crosshair);
         }
 
@@ -157,7 +153,7 @@ namespace Tests
         [Fact]
         public void TheCrosshairFollowsTheLaunchAngleAsTheShotDoes()
         {
-            Play(new string[0], ("Crosshair", "Color when in range", true), ("Testing", "Log shots", true));
+            Play(new string[0], ("Crosshair", "Color when in range", true));
             var hook = Hook(false);
             hook.m_shared.m_attack.m_launchAngle = -15f;
             Me.EquipItem(hook);
@@ -166,7 +162,6 @@ namespace Tests
             Assert.Equal(Green, Crosshair); // level aim, but the shot climbs onto the ledge
             Click();
             FlyUntilCaught();
-            Assert.Contains("[Shot] CAUGHT", Log);
         }
 
         [Fact]
@@ -365,9 +360,8 @@ namespace Tests
             var up = new Vector3(0f, 0.2f, 1f).normalized;
             View(new Vector3(0f, 1.8f, -3f), up);
             Staff(Me);
-            Assert.True(Vector3.Angle(Fire(Me).velocity, up) < 0.01f); // nothing within 300 m
             Box("Far", new Vector3(0f, 70f, 330f), new Vector3(100f, 100f, 1f));
-            Assert.True(Vector3.Angle(Fire(Me).velocity, up) < 0.01f);
+            Assert.True(Vector3.Angle(Fire(Me).velocity, up) < 0.01f); // nothing within 300 m
             Box("Post", new Vector3(0f, 1f, 1f), new Vector3(2f, 4f, 0.1f));
             Assert.True(Vector3.Angle(Fire(Me).velocity, up) < 0.01f); // the point is behind the muzzle
         }

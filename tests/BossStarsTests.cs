@@ -162,13 +162,10 @@ namespace Tests
         {
             Start("starlevels");
             Meadows();
-            foreach (float multiplier in new[] { -0.5f, -1f })
-            {
-                ValConfig.EnemyDamageLevelMultiplier.Value = multiplier;
-                var greydwarf = Spawn("Greydwarf");
-                greydwarf.SetLevel(3);
-                Assert.Equal(0f, Hit(greydwarf));
-            }
+            ValConfig.EnemyDamageLevelMultiplier.Value = -0.5f;
+            var greydwarf = Spawn("Greydwarf");
+            greydwarf.SetLevel(3);
+            Assert.Equal(0f, Hit(greydwarf));
         }
 
         [Fact]

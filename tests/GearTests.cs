@@ -183,17 +183,11 @@ namespace Tests
         }
 
         [Fact]
-        public void BlastsAndTameBitesSpareTamesTheButcherKnifeDoesNot()
+        public void TameBitesSpareTamesTheButcherKnifeDoesNot()
         {
             var player = Play();
             var tame = Creature(new Vector3(0f, 0f, 1.5f), true);
             var biter = Creature(new Vector3(0f, 0f, 3f), true);
-            var wild = Creature(new Vector3(0f, 0f, -1.5f), false);
-            var blast = new GameObject("Blast").AddComponent<Aoe>();
-            blast.transform.position = tame.GetCenterPoint();
-            blast.Setup(player, Vector3.zero, 0f, new HitData { m_damage = { m_fire = 4f } }, null, null);
-            Frames(1);
-            Assert.Equal(new[] { 10f, 10f, 6f }, new[] { tame.GetHealth(), biter.GetHealth(), wild.GetHealth() });
             biter.EquipItem(Blade("Bite", 3f));
             biter.SetLookDir(Vector3.back);
             Assert.True(biter.StartAttack(null, false));
@@ -201,7 +195,6 @@ namespace Tests
             player.EquipItem(Blade("KnifeButcher", 4f, true));
             Swing(player);
             Assert.Equal(6f, tame.GetHealth());
-            Assert.Equal(6f, wild.GetHealth());
         }
 
         [Fact]

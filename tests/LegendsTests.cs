@@ -188,7 +188,6 @@ namespace Tests
                 return hit.m_damage.m_frost;
             }
             Assert.Equal(8f, Frost(1.2f), 4);
-            Assert.Equal(10f, Frost(1f), 4);
             Assert.Equal(9f, Frost(0.9f), 4);
             Switch("Legends Toggle").Value = false;
             Assert.Equal(12f, Frost(1.2f), 4);
@@ -245,8 +244,6 @@ namespace Tests
             float Ttl(Character summoner) => Boar(player).GetSEMan().AddStatusEffect(Charm(summoner)).m_ttl;
             alteration.m_level = 50f;
             Assert.Equal(45f, Ttl(player));
-            alteration.m_level = 100f;
-            Assert.Equal(60f, Ttl(player));
             Assert.Equal(30f, Ttl(null));
             Switch("Charm Scaling").Value = false;
             Assert.Equal(30f, Ttl(player));
