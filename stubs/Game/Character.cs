@@ -58,7 +58,6 @@ public class Character : MonoBehaviour, IDestructible
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
     public virtual Skills GetSkills() => null;
-    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
     public GameObject GetVisual() => m_visual;
     public Vector3 GetLookDir() => m_lookDir;
     public void SetLookDir(Vector3 dir) => m_lookDir = dir.normalized;

@@ -20,13 +20,6 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects()
-    {
-        foreach (EffectData data in m_effectPrefabs)
-            if (data != null && data.m_enabled && data.m_prefab != null) return true;
-        return false;
-    }
-
     // Attached effects follow baseParent as its children.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID gamepadEffectsExclusiveToPlayer = default)
     {

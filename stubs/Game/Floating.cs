@@ -14,8 +14,6 @@ public class Floating : MonoBehaviour, IWaterInteractable
 
     private void Awake() => m_body = GetComponent<Rigidbody>();
 
-    public Transform GetTransform() => transform;
-
     public float GetFloatDepth() =>
         ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + m_waterLevelOffset - transform.position.y : 0f;
 

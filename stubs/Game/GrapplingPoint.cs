@@ -35,7 +35,6 @@ public class GrapplingPoint : MonoBehaviour
     }
 
     public bool IsPulling() => m_pulling;
-    public Character GetCharacter() => m_character;
 
     private void Update()
     {

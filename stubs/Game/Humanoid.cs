@@ -26,8 +26,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -99,15 +97,7 @@ public class Humanoid : Character
 
     protected void SetupEquipment()
     {
-        if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
         UpdateEquipmentStatusEffects();
-    }
-
-    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
-    {
-        visEq.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
-        visEq.SetLeftItem(m_leftItem?.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name : "", m_leftItem?.m_variant ?? 0);
-        visEq.SetShoulderItem(m_shoulderItem?.m_dropPrefab != null ? m_shoulderItem.m_dropPrefab.name : "", m_shoulderItem?.m_variant ?? 0);
     }
 
     // The equipment's status effects: those no longer worn are removed, new ones added.

@@ -4,29 +4,16 @@ using UnityEngine;
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
-
-    public int CountItems(string name)
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name) count += item.m_stack;
-        return count;
-    }
 
     public bool AddItem(ItemDrop.ItemData item)
     {

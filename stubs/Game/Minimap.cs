@@ -23,8 +23,6 @@ public class Minimap : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
-
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public static bool InTextInput() => IsOpen() && instance.m_wasFocused;

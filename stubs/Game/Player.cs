@@ -6,7 +6,6 @@ using UnityEngine;
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
 
     public float m_autoPickupRange = 2f;
     public EffectList m_spawnEffects = new EffectList();
@@ -32,26 +31,18 @@ public class Player : Humanoid
         base.Awake();
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>();
-        s_players.Add(this);
     }
 
     protected override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public static List<Player> GetAllPlayers() => s_players;
     public void SetLocalPlayer() => m_localPlayer = this;
     public override bool IsPlayer() => true;
     public override bool IsPVPEnabled() => m_pvp;
     public override Skills GetSkills() => m_skills;
-
-    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
-    {
-        if (m_skills != null) m_skills.RaiseSkill(skill, value);
-    }
 
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
 
@@ -143,7 +134,6 @@ public class Player : Humanoid
         m_loadingTime = 0f;
     }
 
-    public bool IsReloading() => m_weaponLoading != null;
     public override bool IsWeaponLoaded() => m_weaponLoaded != null && m_weaponLoaded == GetCurrentWeapon();
     public override void ResetLoadedWeapon() => SetWeaponLoaded(null);
 

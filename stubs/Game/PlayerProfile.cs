@@ -8,8 +8,6 @@ public class PlayerProfile
 
     public PlayerProfile(string playerName = "Stranger") => m_playerName = playerName;
 
-    public string GetName() => m_playerName;
-
     public void IncrementStat(PlayerStatType stat, float amount = 1f)
     {
         m_playerStats.TryGetValue(stat, out float now);

@@ -24,18 +24,6 @@ public class Skills : MonoBehaviour
         public float m_accumulator;
 
         public Skill(SkillDef info) => m_info = info;
-
-        public float GetNextLevelRequirement() => Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
-
-        public bool Raise(float factor)
-        {
-            if (m_level >= 100f) return false;
-            m_accumulator += m_info.m_increseStep * factor;
-            if (m_accumulator < GetNextLevelRequirement()) return false;
-            m_level = Mathf.Clamp(m_level + 1f, 0f, 100f);
-            m_accumulator = 0f;
-            return true;
-        }
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
@@ -55,9 +43,6 @@ public class Skills : MonoBehaviour
     }
 
     public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
-    public float GetSkillLevel(SkillType skillType) => m_skillData.TryGetValue(skillType, out Skill skill) ? skill.m_level : 0f;
-
-    public void RaiseSkill(SkillType skillType, float factor = 1f) => GetSkill(skillType)?.Raise(factor);
 
     public void Save(ZPackage pkg)
     {

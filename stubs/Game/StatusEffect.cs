@@ -49,8 +49,6 @@ public class StatusEffect : ScriptableObject
 
     public void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
     public virtual void OnDamaged(HitData hit, Character attacker) { }
 
     public virtual string GetTooltipString() => m_tooltip;

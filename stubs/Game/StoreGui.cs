@@ -15,7 +15,4 @@ public class StoreGui : MonoBehaviour
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
 }

@@ -6,16 +6,4 @@ public class Terminal : MonoBehaviour
 {
     protected bool m_visible;
     protected bool m_focused;
-
-    public virtual void SetVisible(bool visible)
-    {
-        m_visible = visible;
-        if (!visible) m_focused = false;
-    }
-
-    public void SetFocus(bool focused)
-    {
-        m_focused = focused;
-        if (focused) m_visible = true;
-    }
 }

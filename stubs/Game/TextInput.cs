@@ -5,7 +5,6 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
 
-    public string m_topic = "";
     private bool m_visible;
 
     private void Awake() => instance = this;
@@ -16,12 +15,4 @@ public class TextInput : MonoBehaviour
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-
-    public void RequestText(string topic)
-    {
-        m_topic = topic;
-        m_visible = true;
-    }
-
-    public void Hide() => m_visible = false;
 }

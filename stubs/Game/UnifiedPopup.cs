@@ -21,9 +21,6 @@ public class UnifiedPopup : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_popupStack.Count > 0;
 
-    public static PopupBase Current() =>
-        IsVisible() ? instance.m_popupStack[instance.m_popupStack.Count - 1] : null;
-
     public static void Push(PopupBase popup)
     {
         if (instance == null || popup == null) return;

@@ -1,11 +1,8 @@
 // Stand-in for the game's WarningPopup: a message with an OK button.
 public class WarningPopup : PopupBase
 {
-    public PopupButtonCallback OkCallback { get; }
-
     public WarningPopup(string header, string text, PopupButtonCallback okCallback, bool localizeText = true)
         : base(header, text, localizeText, localizeText)
     {
-        OkCallback = okCallback;
     }
 }

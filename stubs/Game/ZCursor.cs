@@ -9,11 +9,7 @@ public static class ZCursor
         set => Cursor.lockState = value;
     }
 
-    public static bool Visible
-    {
-        get => Cursor.visible;
-        set => Cursor.visible = value;
-    }
+    public static bool Visible => Cursor.visible;
 
     public static void Show() => Cursor.visible = true;
     public static void Hide() => Cursor.visible = false;

@@ -17,10 +17,8 @@ public class ZInput
     };
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
     public static bool GetButtonDown(string name) => m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-    public static bool GetButton(string name) => m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
 
     public static float GetMouseScrollWheel() => Internal_GetMouseScrollWheel();
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZNet: the network time (seconds, advanced each frame, settable).
+// Stand-in for the game's ZNet: the network time (seconds, advanced each frame).
 using System;
 using UnityEngine;
 
@@ -17,7 +17,5 @@ public class ZNet : MonoBehaviour
 
     private void Update() => m_netTime += Time.deltaTime;
 
-    public void SetNetTime(double time) => m_netTime = time;
-    public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 }

@@ -35,11 +35,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
     // Removes the object and, when owned here, its ZDO from the world.
     public void Destroy()
     {

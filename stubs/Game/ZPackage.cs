@@ -14,26 +14,12 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream, Encoding.UTF8, true);
     }
 
-    public ZPackage(byte[] data) : this()
-    {
-        m_writer.Write(data);
-        m_stream.Position = 0;
-    }
-
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
-    public byte[] GetArray() => m_stream.ToArray();
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
-    public void Write(string data) => m_writer.Write(data ?? "");
 
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
-    public long ReadLong() => m_reader.ReadInt64();
-    public bool ReadBool() => m_reader.ReadBoolean();
-    public string ReadString() => m_reader.ReadString();
 }

@@ -18,6 +18,4 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => !string.IsNullOrEmpty(name) && m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
