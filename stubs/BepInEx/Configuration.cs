@@ -50,8 +50,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -61,7 +59,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
             {
@@ -174,12 +172,6 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
     public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -188,7 +180,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -203,10 +194,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public int Count { get { return _entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { return _entries.Keys; } }
         public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[key]; } }
-        public bool ContainsKey(ConfigDefinition key) { return _entries.ContainsKey(key); }
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() { return _entries.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
@@ -320,7 +308,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet)
             {
                 Save();

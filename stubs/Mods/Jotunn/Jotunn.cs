@@ -23,13 +23,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
     }
 
@@ -37,11 +32,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class SynchronizationModeAttribute : Attribute
     {
-        public AdminOnlyStrictness EnforceAdminOnly { get; }
-
         public SynchronizationModeAttribute(AdminOnlyStrictness enforceAdminOnly)
         {
-            EnforceAdminOnly = enforceAdminOnly;
         }
     }
 }
