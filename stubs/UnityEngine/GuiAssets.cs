@@ -1,5 +1,5 @@
 // Stand-in for the engine's drawing assets: Texture, Texture2D (a pixel array), Sprite (a rectangle
-// of a texture), Material and Shader.
+// of a texture) and Material.
 namespace UnityEngine
 {
     public class Texture : Object
@@ -21,7 +21,6 @@ namespace UnityEngine
 
         int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
         public void Apply() { }
     }
 
@@ -30,27 +29,17 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
-    }
-
-    public sealed class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
+            new Sprite { texture = texture, rect = rect };
     }
 
     public class Material : Object
     {
-        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-
-        public Material(Shader shader) { this.shader = shader; }
 
         public Material(Material source)
         {
-            shader = source.shader;
             color = source.color;
             name = source.name;
         }

@@ -40,7 +40,7 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
+        public GUIStyle label { get; } = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
     }
 
     public class GUI
@@ -48,9 +48,8 @@ namespace UnityEngine
         public enum DrawKind { Label, Texture, TextureWithTexCoords }
 
         // One draw call: the colour is the one it shows in (a label's text colour tinted by GUI.color
-        // and contentColor, a texture's GUI.color); the style is a copy taken at the call.
-        public readonly record struct Drawn(DrawKind Kind, Rect Rect, string Text, Color Color,
-            GUIStyle Style, Texture Texture, Rect TexCoords);
+        // and contentColor, a texture's GUI.color).
+        public readonly record struct Drawn(DrawKind Kind, Rect Rect, string Text, Color Color);
 
         static readonly List<Drawn> drawn = new List<Drawn>();
         static int drawnFrame = -1;
@@ -60,8 +59,8 @@ namespace UnityEngine
         internal static void Hook() => FrameLoop.GuiFrameStarted += () => { drawn.Clear(); drawnFrame = Time.frameCount; };
 
         public static Color color { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
+        public static Color contentColor { get; } = Color.white;
+        public static GUISkin skin { get; } = ScriptableObject.CreateInstance<GUISkin>();
 
         // What was drawn in the current frame (empty once a new frame has begun).
         public static List<Drawn> DrawnThisFrame { get { Sync(); return drawn; } }
@@ -75,31 +74,20 @@ namespace UnityEngine
 
         static void Add(Drawn d) { Sync(); drawn.Add(d); }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-
         public static void Label(Rect position, string text, GUIStyle style) =>
-            Add(new Drawn(DrawKind.Label, position, text, style.normal.textColor * color * contentColor,
-                new GUIStyle(style), null, default));
+            Add(new Drawn(DrawKind.Label, position, text, style.normal.textColor * color * contentColor));
 
         public static void DrawTexture(Rect position, Texture image) =>
-            Add(new Drawn(DrawKind.Texture, position, null, color, null, image, new Rect(0f, 0f, 1f, 1f)));
+            Add(new Drawn(DrawKind.Texture, position, null, color));
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) =>
-            Add(new Drawn(DrawKind.TextureWithTexCoords, position, null, color, null, image, texCoords));
+            Add(new Drawn(DrawKind.TextureWithTexCoords, position, null, color));
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Cursor

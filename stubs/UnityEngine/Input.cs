@@ -1,7 +1,6 @@
 // Stand-in for the engine's input: KeyCode and UnityEngine.Input answering from state a run sets.
-// Input.PressKey(key) makes the key "down" (and held) for the current frame and, when pressed between
-// frames, for the next frame step too; Input.Scroll(y) turns the wheel for as long;
-// Input.HoldKey(key, bool) holds or releases a key until changed.
+// Input.PressKey(key) makes the key "down" for the current frame and, when pressed between
+// frames, for the next frame step too; Input.Scroll(y) turns the wheel for as long.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -23,7 +22,6 @@ namespace UnityEngine
     {
         // For each press: the first and the last frame it counts in.
         static readonly Dictionary<KeyCode, (int from, int until)> pressed = new Dictionary<KeyCode, (int, int)>();
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static (int from, int until) wheelFrames = (1, 0);
         static float wheel;
         static int ended;
@@ -46,12 +44,6 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => pressed[key] = Frames();
 
-        public static void HoldKey(KeyCode key, bool down)
-        {
-            if (down) held.Add(key);
-            else held.Remove(key);
-        }
-
         public static void Scroll(float y)
         {
             wheel = y;
@@ -59,9 +51,6 @@ namespace UnityEngine
         }
 
         public static bool GetKeyDown(KeyCode key) => pressed.TryGetValue(key, out var f) && Live(f);
-        public static bool GetKey(KeyCode key) => held.Contains(key) || GetKeyDown(key);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static Vector2 mouseScrollDelta => Live(wheelFrames) ? new Vector2(0f, wheel) : Vector2.zero;
     }
 }

@@ -15,10 +15,7 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
@@ -26,7 +23,6 @@ namespace UnityEngine.Networking
 
         static readonly HttpClient Http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly CancellationTokenSource abort = new CancellationTokenSource();
-        volatile bool done;
 
         public string url { get; set; }
         public string method { get; set; } = "GET";
@@ -35,7 +31,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => done;
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
@@ -44,7 +39,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            var operation = new UnityWebRequestAsyncOperation();
             Task.Run(async () =>
             {
                 try
@@ -73,13 +68,11 @@ namespace UnityEngine.Networking
                     result = Result.ConnectionError;
                     error = e.InnerException?.Message ?? e.Message;
                 }
-                done = true;
                 operation.Complete();
             });
             return operation;
         }
 
-        public void Abort() => abort.Cancel();
         public void Dispose() => abort.Cancel();
     }
 }

@@ -6,7 +6,6 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
 
     public struct GradientColorKey
@@ -30,9 +29,9 @@ namespace UnityEngine
 
         public GradientMode mode { get; set; }
 
-        // Both hand out and take copies, sorted by time.
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])colors.Clone(); set => SetKeys(value, alphas); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])alphas.Clone(); set => SetKeys(colors, value); }
+        // Both hand out copies, sorted by time.
+        public GradientColorKey[] colorKeys => (GradientColorKey[])colors.Clone();
+        public GradientAlphaKey[] alphaKeys => (GradientAlphaKey[])alphas.Clone();
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
@@ -91,8 +90,8 @@ namespace UnityEngine
             public Color colorMax { get; set; }
             public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
+            public Color color => colorMax;
+            public Gradient gradient => gradientMax;
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
@@ -105,14 +104,13 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
+            public float constant => constantMax;
 
-            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
+            public MinMaxCurve(float constant) : this() { constantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }

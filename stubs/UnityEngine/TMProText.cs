@@ -42,10 +42,8 @@ namespace TMPro
 
         string _text = "";
         bool _focused;
-        TMP_FontAsset _font;
-        float _pointSize = 14f;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
@@ -60,21 +58,18 @@ namespace TMPro
         // The font and size go on to the text and the placeholder.
         public TMP_FontAsset fontAsset
         {
-            get => _font;
-            set { _font = value; foreach (var t in Texts()) t.font = value; }
+            set { foreach (var t in Texts()) t.font = value; }
         }
 
         public float pointSize
         {
-            get => _pointSize;
-            set { _pointSize = value; foreach (var t in Texts()) t.fontSize = value; }
+            set { foreach (var t in Texts()) t.fontSize = value; }
         }
 
         // A new text is cut to the character limit, shown in the text component (the placeholder only
         // while it is empty) and reported to the listeners.
         public string text
         {
-            get => _text;
             set
             {
                 value ??= "";
@@ -87,8 +82,6 @@ namespace TMPro
             }
         }
 
-        public void ActivateInputField() { if (isActiveAndEnabled && interactable) _focused = true; }
-        public void DeactivateInputField() => _focused = false;
         void OnDisable() => _focused = false;
 
         System.Collections.Generic.IEnumerable<TMP_Text> Texts()

@@ -85,23 +85,8 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class ScrollEvent : UnityEvent<float> { }
 
-        float _value, _size = 0.2f;
         public Direction direction { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float size { get => _size; set => _size = Mathf.Clamp01(value); }
-
-        // A changed value is clamped to 0..1 and reported to the listeners.
-        public float value
-        {
-            get => _value;
-            set
-            {
-                value = Mathf.Clamp01(value);
-                if (value == _value) return;
-                _value = value;
-                onValueChanged.Invoke(value);
-            }
-        }
     }
 
     public class ScrollRect : MonoBehaviour
