@@ -27,36 +27,19 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
     // Done when isDone answers true; a subclass (a web request's operation) overrides isDone or
     // calls Complete (from any thread).
     public class AsyncOperation : YieldInstruction
     {
         volatile bool m_done;
         public virtual bool isDone => m_done;
-        public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-        protected internal void Complete()
-        {
-            if (m_done) return;
-            m_done = true;
-            completed?.Invoke(this);
-        }
+        protected internal void Complete() => m_done = true;
     }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal enum Wait { Frame, Seconds, Routine, Async }
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_routine;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal Wait m_wait;
         internal int m_frame;
@@ -206,7 +189,7 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_owner = owner, m_routine = routine };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             owner.m_coroutines.Add(co);
             s_coroutines.Add(co);
@@ -264,7 +247,7 @@ namespace UnityEngine
         internal static void AddInvoke(MonoBehaviour owner, string method, float time, float rate) =>
             s_invokes.Add(new Invocation { owner = owner, method = method, at = Time.time + time, rate = rate });
         internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            s_invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
+            s_invokes.RemoveAll(i => i.owner == owner && i.method == method);
 
         // ---- destruction ----
 

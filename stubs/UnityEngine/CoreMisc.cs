@@ -4,45 +4,21 @@ using System;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
+        public static void LogError(object message) => Write(message);
+        public static void LogException(Exception exception) => Write(exception);
 
-        static void Write(LogType type, object message)
+        static void Write(object message)
         {
             var text = message?.ToString() ?? "Null";
-            var level = type switch { LogType.Log => "Info", LogType.Warning => "Warning", _ => "Error" };
-            Console.WriteLine($"[{level,-7}:Unity Log] {text}");
-            Application.Raise(text, message is Exception e ? e.StackTrace ?? "" : "", type);
+            Console.WriteLine($"[Error  :Unity Log] {text}");
         }
     }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static event Action quitting;
         public static bool isBatchMode => false;
-        public static bool isPlaying => true;
-        // Quit ends no process here: it raises quitting once, and a run reads isQuitting.
-        public static bool isQuitting { get; private set; }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode)
-        {
-            if (isQuitting) return;
-            isQuitting = true;
-            quitting?.Invoke();
-        }
-        internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     }
 
     public static class Random

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -28,8 +27,6 @@ namespace UnityEngine
             get => this is Component c ? c.m_go?.m_name : m_name;
             set { if (this is Component c) { if (c.m_go != null) c.m_go.m_name = value; } else m_name = value; }
         }
-        public int GetInstanceID() => m_id;
-        internal void NewId() => m_id = --s_nextId;
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -46,20 +43,10 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (!IsNull(obj)) FrameLoop.ScheduleDestroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) FrameLoop.DestroyNow(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
 
     }
 
@@ -86,7 +73,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !m_destroyed && (m_transform.m_parent == null || m_transform.m_parent.m_go.activeInHierarchy);
         public void SetActive(bool value)
@@ -125,14 +111,11 @@ namespace UnityEngine
             return null;
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in m_components) if (!c.m_destroyed && c is T t) results.Add(t); }
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             if (includeInactive || activeInHierarchy)
@@ -155,12 +138,6 @@ namespace UnityEngine
             result.Clear();
             Collect(this, includeInactive, c => { if (c is T t) result.Add(t); });
         }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            Collect(this, includeInactive, c => { if (type.IsInstanceOfType(c)) l.Add(c); });
-            return l.ToArray();
-        }
         static void Collect(GameObject go, bool includeInactive, Action<Component> add)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
@@ -170,7 +147,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (var t = m_transform; t != null; t = t.m_parent)
@@ -190,23 +166,14 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_go.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => m_go.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_go.GetComponentsInChildren(includeInactive, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_go.GetComponentInParent(type, includeInactive);
     }
 
     public class Behaviour : Component
@@ -215,10 +182,8 @@ namespace UnityEngine
         [NonSerialized] internal bool m_awake, m_enabledState, m_started;
         public bool enabled
         {
-            get => m_enabled;
             set { if (m_enabled == value) return; m_enabled = value; FrameLoop.Refresh(this); }
         }
-        public bool isActiveAndEnabled => m_enabledState;
     }
 
     public class MonoBehaviour : Behaviour
@@ -235,11 +200,6 @@ namespace UnityEngine
             }
             return FrameLoop.StartCoroutine(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) FrameLoop.Stop(routine); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.m_routine == routine) FrameLoop.Stop(c);
-        }
         public void StopAllCoroutines() { foreach (var c in m_coroutines.ToArray()) FrameLoop.Stop(c); }
 
         public void Invoke(string methodName, float time) => FrameLoop.AddInvoke(this, methodName, time, -1f);
@@ -248,7 +208,6 @@ namespace UnityEngine
             if (repeatRate <= 1E-05f && repeatRate != 0f) throw new UnityException("Invoke repeat rate has to be larger than 0.00001F");
             FrameLoop.AddInvoke(this, methodName, time, repeatRate);
         }
-        public void CancelInvoke() => FrameLoop.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => FrameLoop.CancelInvoke(this, methodName);
     }
 

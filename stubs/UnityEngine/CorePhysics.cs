@@ -11,18 +11,14 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The fixed layer table: Unity's built-in layers and the game's.
+        // The fixed layer table: the names the plugin and the stand-ins use, at Unity's and the game's indices.
         static readonly string[] s_names =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "",
-            "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid",
-            "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker",
-            "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "smoke", "", "",
+            "Default", "", "", "", "", "", "", "",
+            "", "character", "piece", "terrain", "", "", "", "static_solid",
+            "piece_nonsolid", "character_ghost", "hitbox", "", "Default_small", "", "", "",
+            "", "", "character_net", "character_noenv", "vehicle",
         };
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -40,22 +36,16 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform { get { var rb = rigidbody; return rb != null ? rb.transform : m_Collider != null ? m_Collider.transform : null; } }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitTriggers { get; } = true;
 
         const float Inf = float.PositiveInfinity;
         const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
         {
             hitInfo = default;
@@ -64,15 +54,9 @@ namespace UnityEngine
                 if (!found || h.distance < hitInfo.distance) { hitInfo = h; found = true; }
             return found;
         }
-        public static bool Raycast(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global)
         {
@@ -84,8 +68,6 @@ namespace UnityEngine
             }
             return n;
         }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
-            RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) =>
             Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -117,36 +99,13 @@ namespace UnityEngine
     public class Collider : Component
     {
         [SerializeField] internal bool m_enabled = true;
-        public bool enabled { get => m_enabled; set => m_enabled = value; }
-        public bool isTrigger { get; set; }
+        public bool enabled => m_enabled;
+        public bool isTrigger { get; }
         public Rigidbody attachedRigidbody => m_go?.GetComponentInParent<Rigidbody>(true);
         // The box, in the collider's own transform's space.
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         void LocalBox(out Vector3 c, out Vector3 s) { c = center; s = size; }
-
-        public Bounds bounds
-        {
-            get
-            {
-                LocalBox(out var c, out var s);
-                var t = transform;
-                var b = new Bounds(t.TransformPoint(c), Vector3.zero);
-                for (var i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(c + Vector3.Scale(s * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            LocalBox(out var c, out var s);
-            var t = transform;
-            var p = t.InverseTransformPoint(position) - c;
-            var h = s * 0.5f;
-            p = new Vector3(Mathf.Clamp(p.x, -h.x, h.x), Mathf.Clamp(p.y, -h.y, h.y), Mathf.Clamp(p.z, -h.z, h.z));
-            return t.TransformPoint(p + c);
-        }
 
         // Slab test in the box's own space; a ray that starts inside the box doesn't hit it.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -191,10 +150,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
     }
 }

@@ -16,8 +16,7 @@ namespace UnityEngine
 
         protected internal Transform() { }
 
-        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
+        public Vector3 localPosition { set => m_localPosition = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Vector3 position
@@ -30,20 +29,18 @@ namespace UnityEngine
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => m_localRotation = (m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).normalized;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 position) => this.position + rotation * Vector3.Scale(lossyScale, position);
         public Vector3 InverseTransformPoint(Vector3 position) => Div(Quaternion.Inverse(rotation) * (position - this.position), lossyScale);
         public Vector3 InverseTransformVector(Vector3 vector) => Div(Quaternion.Inverse(rotation) * vector, lossyScale);
         static Vector3 Div(Vector3 v, Vector3 s) => new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int index)
         {
@@ -91,10 +88,10 @@ namespace UnityEngine
 
         internal RectTransform() { }
 
-        public Vector2 anchorMin { get => m_anchorMin; set => m_anchorMin = value; }
-        public Vector2 anchorMax { get => m_anchorMax; set => m_anchorMax = value; }
-        public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
-        public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
+        public Vector2 anchorMin { set => m_anchorMin = value; }
+        public Vector2 anchorMax { set => m_anchorMax = value; }
+        public Vector2 pivot { set => m_pivot = value; }
+        public Vector2 sizeDelta { set => m_sizeDelta = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
         public Vector2 offsetMin
         {
