@@ -52,9 +52,8 @@ namespace Example
         // Registers one plugin in the loaded-plugin table and adds it; its Awake runs here.
         public static BaseUnityPlugin Load(Type pluginType)
         {
-            var plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
-            Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
-            return plugin;
+            Chainloader.PluginInfos[pluginType.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo();
+            return (BaseUnityPlugin)_manager.AddComponent(pluginType);
         }
 
         static Type PluginType(string guid)

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Example;
 using SolveRa;
@@ -17,7 +18,7 @@ namespace Tests
     [BepInPlugin("fentetor.valheim.keeploaded", "Fentetor's Keep Loaded", "1.0.0")]
     public class OwnKeepLoaded : FentetorPlugin
     {
-        protected override ModuleInfo[] Modules { get; } = new ModuleInfo[0];
+        protected override ModuleInfo[] Modules { get; } = { new ModuleInfo(typeof(KeepLoaded.Plugin), "Keep Loaded", "fentetor.valheim.keeploaded", "Its own sub-mod.") };
     }
 
     public class HostTests : Run
@@ -110,6 +111,7 @@ namespace Tests
             Assert.Contains("Staff Aim: not started, because the separate mod (fentetor.valheim.staffaim) is installed too.", Log);
             Assert.False(Host.IsRunning(typeof(KeepLoaded.Plugin)));
             Assert.Contains("Keep Loaded: runs as its own mod (fentetor.valheim.keeploaded)", Log);
+            Assert.True(((OwnKeepLoaded)Chainloader.PluginInfos["fentetor.valheim.keeploaded"].Instance).IsRunning(typeof(KeepLoaded.Plugin)));
 
             Loader.MainMenu();
             Frames(100);

@@ -153,15 +153,18 @@ namespace LegendsToggle
             var hitCount = AccessTools.Field(_legends.GetType("ValheimLegends.SE_Monk"), "hitCount");
             var chiNeeded = AccessTools.Method(typeof(Plugin), nameof(ChiBlastNeeds));
             var list = instructions.ToList();
-            // Only the first hitCount-then-1 pair is replaced, because the loop stops once
-            // _chiChecks is nonzero. Later comparisons with 1 keep their constant.
-            for (var i = 0; i + 1 < list.Count && _chiChecks == 0; i++)
+            // Only the first hitCount-then-1 pair is replaced, because the loop stops once it is
+            // found, also when Harmony runs this again for a later patch. Later comparisons with 1
+            // keep their constant.
+            var found = false;
+            for (var i = 0; i + 1 < list.Count && !found; i++)
                 if (hitCount != null && list[i].LoadsField(hitCount) && list[i + 1].opcode == OpCodes.Ldc_I4_1)
                 {
                     // ChiBlastNeeds takes nothing and returns int, so it pushes a value where the
                     // constant 1 was and the stack stays the same.
                     list[i + 1].opcode = OpCodes.Call;
                     list[i + 1].operand = chiNeeded;
+                    found = true;
                     _chiChecks++;
                 }
             return list;

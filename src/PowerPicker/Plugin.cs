@@ -155,9 +155,9 @@ public class Plugin : FentetorModule
       if (zdo == null || !owner.TryGetValue(zdo.GetPrefab(), out var power))
         continue;
       any = true;
-      // A stone counts as hung when its item value is not zero; a stone with nothing on it reads
-      // zero.
-      if (zdo.GetInt(ItemKey) != 0)
+      // A stone counts as hung when its item name is not empty; a stone with nothing on it reads
+      // empty.
+      if (zdo.GetString(ItemKey) != "")
         hung.Add(power.Effect.name);
     }
     // Null means no stone zdo is known here at all, which the caller treats differently from an

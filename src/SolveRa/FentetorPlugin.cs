@@ -332,8 +332,9 @@ namespace SolveRa
                 {
                     return;
                 }
-                // The separate mod is installed: it runs instead.
-                if (Chainloader.PluginInfos.ContainsKey(module.OldGuid))
+                // The separate mod is installed: it runs instead. A module whose old GUID is the
+                // host's own is the host itself.
+                if (module.OldGuid != Info.Metadata.GUID && Chainloader.PluginInfos.ContainsKey(module.OldGuid))
                 {
                     ReportDuplicate(module);
                     return;

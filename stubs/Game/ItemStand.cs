@@ -14,13 +14,13 @@ public class ItemStand : MonoBehaviour
 
     private void Awake() => m_nview = GetComponentInParent<ZNetView>();
 
-    // The hung item is kept in the stand's ZDO as its prefab name hash (0: nothing hangs).
-    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_item, 0) != 0;
+    // The hung item is kept in the stand's ZDO as its prefab name ("": nothing hangs).
+    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_item) != "";
 
     public void SetAttachment(string itemName)
     {
         if (m_nview != null && m_nview.IsValid())
-            m_nview.GetZDO().Set(ZDOVars.s_item, string.IsNullOrEmpty(itemName) ? 0 : itemName.GetStableHashCode(), false);
+            m_nview.GetZDO().Set(ZDOVars.s_item, itemName ?? "");
     }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
