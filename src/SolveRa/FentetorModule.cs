@@ -14,11 +14,11 @@ namespace SolveRa
     public abstract class FentetorModule : MonoBehaviour
     {
         /// <summary>
-        /// Host and Info2 are null while the module's Awake runs. Members below fall back to the
+        /// Host and Info are null while the module's Awake runs. Members below fall back to the
         /// starting host and module.
         /// </summary>
         internal FentetorPlugin Host;
-        internal ModuleInfo Info2;
+        internal ModuleInfo Info;
         ModuleConfig _config;
         ManualLogSource _logger;
         Harmony _harmony;
@@ -42,7 +42,7 @@ namespace SolveRa
             var host = Host ?? FentetorPlugin.StartingHost;
             // The key becomes "#once:<Title>:<key>", so two modules can use the same key. Without
             // a host, this returns false.
-            return host != null && host.FirstTime("#once:" + (Info2 ?? FentetorPlugin.StartingModule)?.Title + ":" + key);
+            return host != null && host.FirstTime("#once:" + (Info ?? FentetorPlugin.StartingModule)?.Title + ":" + key);
         }
 
         /// <summary>This sub-mod's own settings: in the host's config file, under the sub-mod's title unless the host is standalone.</summary>
@@ -54,13 +54,13 @@ namespace SolveRa
                 // when a host can be resolved.
                 return _config ?? (_config = new ModuleConfig(
                     (Host ?? FentetorPlugin.StartingHost).Config,
-                    (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info2 ?? FentetorPlugin.StartingModule).Title));
+                    (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info ?? FentetorPlugin.StartingModule).Title));
             }
         }
 
         protected ManualLogSource Logger
         {
-            get { return _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info2 ?? FentetorPlugin.StartingModule)?.Title)); }
+            get { return _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info ?? FentetorPlugin.StartingModule)?.Title)); }
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace SolveRa
     /// Base class for a mod that contains several small sub-mods, each of which can be
     /// switched off from the same config file.
     ///
-    /// A mutator is a FentetorModule that the host adds as a component when its feature is
+    /// A sub-mod is a FentetorModule that the host adds as a component when its feature is
     /// wanted and removes when it is not. No flag is checked: the component is either
     /// there or it isn't, so while it is off nothing of it exists at all.
     /// </summary>
@@ -28,7 +28,7 @@ namespace SolveRa
 
         /// <summary>
         /// These are set only while StartModule runs AddComponent. Unity calls the module's Awake
-        /// inside that call, before Host and Info2 are assigned.
+        /// inside that call, before Host and Info are assigned.
         /// </summary>
         internal static FentetorPlugin StartingHost;
         internal static ModuleInfo StartingModule;
@@ -359,7 +359,7 @@ namespace SolveRa
                 // migration below finds them in Entries.
                 var component = (FentetorModule)gameObject.AddComponent(module.Type);
                 component.Host = this;
-                component.Info2 = module;
+                component.Info = module;
                 // The module is registered before settings are copied, so a failure while copying
                 // still leaves it to be torn down with the others.
                 _running[module] = component;
