@@ -139,9 +139,9 @@ internal class Windows : MonoBehaviour
         }
         else img.color = new Color(0.08f, 0.07f, 0.06f, 0.96f);
         Place(Text(panel, title, 34f, Gold, TextAlignmentOptions.Left).rectTransform,
-            Pad, ScrollWidth, width - 120f, 44f);
+            Pad, 14f, width - 120f, 44f);
         var close = Text(panel, "X", 28f, Body, TextAlignmentOptions.Center);
-        Place(close.rectTransform, width - Pad - 36f, ScrollWidth, 36f, 36f);
+        Place(close.rectTransform, width - Pad - 36f, 14f, 36f, 36f);
         close.raycastTarget = true;
         close.gameObject.AddComponent<Button>().onClick.AddListener(Close);
         if (back != null)

@@ -270,11 +270,11 @@ namespace GrappleAim
             // A flight time of zero or less is taken as 4 s for the tooltip, unlike the crosshair
             // model, which then has no limit.
             var until = (projectile.m_ttl > 0f ? projectile.m_ttl : 4f) * flight;
-            for (var t = 0f; t < until; t += UHz)
+            for (var t = 0f; t < until; t += FixedStep)
             {
-                vel += Vector3.down * (projectile.m_gravity * UHz);
-                if (projectile.m_drag > 0f) vel -= vel.normalized * (vel.sqrMagnitude * projectile.m_drag * UHz);
-                pos += vel * UHz;
+                vel += Vector3.down * (projectile.m_gravity * FixedStep);
+                if (projectile.m_drag > 0f) vel -= vel.normalized * (vel.sqrMagnitude * projectile.m_drag * FixedStep);
+                pos += vel * FixedStep;
             }
             var grappling = projectile.m_spawnOnHit != null ? projectile.m_spawnOnHit.GetComponent<GrapplingPoint>() : null;
             var maxLength = grappling != null ? grappling.m_maxLength * flight * speedFactor : 0f;
@@ -282,7 +282,7 @@ namespace GrappleAim
             return maxLength > 0f ? Mathf.Min(pos.magnitude, maxLength) : pos.magnitude;
         }
 
-        private const float UHz = 0.020f;
+        private const float FixedStep = 0.020f;
 
         // The launch the crosshair last used, for the shot log
         private static float _simGravity;
@@ -308,7 +308,7 @@ namespace GrappleAim
             // it reads zero; Range instead always uses fixed 20 ms steps, so the two can differ
             // slightly.
             _simGravity = projectile.m_gravity;
-            var step = Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : 0.02f;
+            var step = Time.fixedDeltaTime > 0f ? Time.fixedDeltaTime : FixedStep;
             var ttl = projectile.m_ttl * _flightFactor;
             var pos = spawn;
             var ownerRay = projectile.m_doOwnerRaytest;

@@ -103,7 +103,7 @@ public class Plugin : FentetorModule
     if (_timer > 0f)
       return;
     // Every five seconds the powers are brought up to date, for changes no patch here sees.
-    _timer = 5f;
+    _timer = CheckInterval;
     Refresh(); // A boss stone destroyed elsewhere, a trophy picked up elsewhere.
   }
 
