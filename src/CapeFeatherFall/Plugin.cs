@@ -84,8 +84,8 @@ public class Plugin : FentetorModule
   {
     // Only players are affected; creatures wearing capes are skipped.
     if (__instance is not Player) return;
-    var name = Shoulder(__instance)?.m_dropPrefab;
-    if (name == null || !Switches.TryGetValue(name.name, out var enabled) || !enabled.Value) return;
+    var prefab = Shoulder(__instance)?.m_dropPrefab;
+    if (prefab == null || !Switches.TryGetValue(prefab.name, out var enabled) || !enabled.Value) return;
 
     var effect = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(SlowFall) : null;
     var worn = WornEffects(__instance);

@@ -19,9 +19,9 @@ namespace KeepLoaded
 
         private void MigrateConfig()
         {
-            var oldDir = System.IO.Path.Combine(Paths.ConfigPath, Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
-            if (System.IO.File.Exists(Config.ConfigFilePath) || !System.IO.File.Exists(oldDir)) return;
-            System.IO.File.Copy(oldDir, Config.ConfigFilePath);
+            var oldPath = System.IO.Path.Combine(Paths.ConfigPath, Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
+            if (System.IO.File.Exists(Config.ConfigFilePath) || !System.IO.File.Exists(oldPath)) return;
+            System.IO.File.Copy(oldPath, Config.ConfigFilePath);
             Config.Reload();
         }
 

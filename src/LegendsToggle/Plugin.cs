@@ -32,12 +32,12 @@ namespace LegendsToggle
 
         void MigrateConfig()
         {
-            var oldDir = Path.Combine(Paths.ConfigPath, Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
+            var oldPath = Path.Combine(Paths.ConfigPath, Guid.Replace("fentetor.valheim.", "welravan.valheim.") + ".cfg");
             // The old file is copied only when the new file is missing and the old one exists, so
             // an existing config is never overwritten.
-            if (File.Exists(Config.ConfigFilePath) || !File.Exists(oldDir))
+            if (File.Exists(Config.ConfigFilePath) || !File.Exists(oldPath))
                 return;
-            File.Copy(oldDir, Config.ConfigFilePath);
+            File.Copy(oldPath, Config.ConfigFilePath);
             // Reload so the Bind calls that follow read the copied values.
             Config.Reload();
         }
@@ -74,9 +74,9 @@ namespace LegendsToggle
                 GuardDamageHook(harmony);
                 DeepNorthZoneCharge(harmony);
                 ChiBlastCost(harmony);
-                var course = AccessTools.Method(_legends.GetType("ValheimLegends.SE_BiomeMountain"), "OnDamaged");
-                if (course != null)
-                    harmony.Patch(course, prefix: new HarmonyMethod(typeof(Plugin), nameof(MountainResist)));
+                var onDamaged = AccessTools.Method(_legends.GetType("ValheimLegends.SE_BiomeMountain"), "OnDamaged");
+                if (onDamaged != null)
+                    harmony.Patch(onDamaged, prefix: new HarmonyMethod(typeof(Plugin), nameof(MountainResist)));
             }
             else
                 Logger.LogWarning("Valheim Legends is not installed; the switch does nothing.");
@@ -126,13 +126,13 @@ namespace LegendsToggle
 
         void ChiBlastCost(Harmony harmony)
         {
-            var go = AccessTools.Method(_legends.GetType("ValheimLegends.Class_Monk"), "Process_Input");
+            var input = AccessTools.Method(_legends.GetType("ValheimLegends.Class_Monk"), "Process_Input");
             var costProp = AccessTools.Property(_legends.GetType("ValheimLegends.VL_Utility"), "GetPsiBoltCost");
             // Legends' own cost is used when it is a float of at least 1, rounded, so 4.6 gives 5.
             // It is read once, here. Otherwise the cost stays 5.
             if (costProp != null && costProp.GetValue(null) is float cost && cost >= 1)
                 _chiCost = Mathf.RoundToInt(cost);
-            if (go == null)
+            if (input == null)
             {
                 Logger.LogWarning("Legends' Monk not found: Chi Blast keeps its check for 1 chi.");
                 return;
@@ -140,7 +140,7 @@ namespace LegendsToggle
             // The transpiler runs inside Patch, so the count read right after it comes from this
             // patch alone. Exactly one replacement counts as success.
             _chiChecks = 0;
-            harmony.Patch(go, transpiler: new HarmonyMethod(typeof(Plugin), nameof(ChiBlastCheck)));
+            harmony.Patch(input, transpiler: new HarmonyMethod(typeof(Plugin), nameof(ChiBlastCheck)));
             if (_chiChecks == 1)
                 Logger.LogInfo($"Chi Blast needs {_chiCost} chi.");
             else
@@ -237,10 +237,10 @@ namespace LegendsToggle
                 if (info == null) continue;
                 // Keys are the declaring type's simple name plus the method name, in the same form
                 // as AlwaysOn.
-                var type = $"{method.DeclaringType?.Name}.{method.Name}";
+                var key = $"{method.DeclaringType?.Name}.{method.Name}";
                 foreach (var patch in info.Prefixes.Concat(info.Postfixes).Where(p => p.owner == LegendsHarmonyId))
                 {
-                    if (AlwaysOn.Contains(type)) { always++; continue; }
+                    if (AlwaysOn.Contains(key)) { always++; continue; }
                     try
                     {
                         // The gate is a prefix on Legends' hook method itself, not on the game
@@ -248,7 +248,7 @@ namespace LegendsToggle
                         harmony.Patch(patch.PatchMethod, patch.PatchMethod.ReturnType == typeof(bool) ? gateBool : gateVoid);
                         gated++;
                     }
-                    catch (Exception e) { Logger.LogWarning($"Could not gate Legends hook on {type}: {e.Message}"); }
+                    catch (Exception e) { Logger.LogWarning($"Could not gate Legends hook on {key}: {e.Message}"); }
                 }
             }
             Logger.LogInfo($"Legends switch ready: {gated} gameplay hooks gated, {always} data hooks always on. Legends is {(_enabled.Value ? "ON" : "OFF")}.");
@@ -296,12 +296,12 @@ namespace LegendsToggle
 
         static void RemoveAbilityBar()
         {
-            var entry = _legends?.GetType("ValheimLegends.ValheimLegends")?.GetField("abilitiesStatus", BindingFlags.Static | BindingFlags.Public);
+            var field = _legends?.GetType("ValheimLegends.ValheimLegends")?.GetField("abilitiesStatus", BindingFlags.Static | BindingFlags.Public);
             // Nothing happens when the field is missing or holds no List<RectTransform>.
-            if (!(entry?.GetValue(null) is List<RectTransform> icons)) return;
+            if (!(field?.GetValue(null) is List<RectTransform> icons)) return;
             foreach (var icon in icons)
                 if (icon != null) UnityEngine.Object.Destroy(icon.gameObject);
-            entry.SetValue(null, null);
+            field.SetValue(null, null);
         }
 
         float _sweepTimer;

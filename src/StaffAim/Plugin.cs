@@ -65,16 +65,16 @@ namespace StaffAim
         {
             // Priority.Last runs this after other Setup prefixes, so this velocity is the one
             // used.
-            GameCamera vp = GameCamera.instance;
+            GameCamera camera = GameCamera.instance;
             if (owner == null || owner != Player.m_localPlayer
-                || vp == null || !Listed(item))
+                || camera == null || !Listed(item))
                 return;
             // Only the primary attack's shot is aimed.
             GameObject shot = item.m_shared.m_attack.m_attackProjectile;
             // A secondary attack fires a different prefab and keeps its own aim.
             if (shot == null || shot.name != Utils.GetPrefabName(__instance.gameObject))
                 return;
-            Transform view = vp.transform;
+            Transform view = camera.transform;
             Vector3 from = __instance.transform.position;
 
             // The crosshair point must be at least 1 m ahead of the muzzle along the view.
