@@ -223,7 +223,7 @@ namespace BossStarsAfterDefeat
         private static HarmonyMethod Hook(string name)
         {
             return new HarmonyMethod(
-                typeof(Plugin).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
+                typeof(Plugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static));
         }
 
         private static SortedDictionary<int, float> Table(params float[] chances)
@@ -743,7 +743,7 @@ namespace BossStarsAfterDefeat
             return LevelFactor(level);
         }
 
-        private static readonly System.Reflection.FieldInfo ChanceOnlyField =
+        private static readonly FieldInfo ChanceOnlyField =
             AccessTools.Field(typeof(CharacterDrop.Drop), "m_levelMultiplierNotAmount");
 
         private static bool ChanceOnly(CharacterDrop.Drop entry)

@@ -56,20 +56,20 @@ public class Plugin : FentetorModule
     _key = Config.Bind("General", "Key", KeyCode.P,
                        "Opens and closes the window with every forsaken power: choose one whose boss trophy hangs on its stone, without going there.");
     PatchModule(typeof(Plugin));
-    DrabeDex.Windows.Patch(ModuleHarmony);
-    DrabeDex.Windows.Use(gameObject);
+    Windows.Patch(ModuleHarmony);
+    Windows.Use(gameObject);
   }
 
   void OnDestroy()
   {
     if (IsOpen)
-      DrabeDex.Windows.Close();
-    DrabeDex.Windows.Release(gameObject);
+      Windows.Close();
+    Windows.Release(gameObject);
     _window = null;
   }
 
   static bool IsOpen =>
-    DrabeDex.Windows.IsOpen && DrabeDex.Windows.Current == _window;
+    Windows.IsOpen && Windows.Current == _window;
 
   void Update()
   {
@@ -78,7 +78,7 @@ public class Plugin : FentetorModule
       return;
     if (IsOpen)
     {
-      DrabeDex.Windows.Close();
+      Windows.Close();
       return;
     }
     // A panel over the game, taken only when nothing else is up: many keys mean many things.
@@ -90,7 +90,7 @@ public class Plugin : FentetorModule
 
   static bool Typing() =>
     (Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible() ||
-    TextInput.IsVisible() || Minimap.InTextInput() || DrabeDex.Windows.Searching;
+    TextInput.IsVisible() || Minimap.InTextInput() || Windows.Searching;
 
   /// <summary>
   /// Every forsaken power, with the stones it stands on: found among the prefabs, so new powers
@@ -174,7 +174,7 @@ public class Plugin : FentetorModule
     var hung = Hung(powers);
     var guardian = player.GetGuardianPowerName();
 
-    var window = DrabeDex.Windows.Open("Forsaken Powers",
+    var window = Windows.Open("Forsaken Powers",
       hung != null
         ? "Choose any power whose trophy hangs on its boss stone. The others are greyed out."
         : "Boss stones not loaded here: the stones you have used before count.",
@@ -198,12 +198,12 @@ public class Plugin : FentetorModule
     // blank.
     if (powers.Count == 0)
     {
-      Windows.Place(DrabeDex.Windows.Text(window.Content,
-        "No forsaken powers found in this world.", 20f, DrabeDex.Windows.Dim, TextAlignmentOptions.Left).rectTransform,
+      Windows.Place(Windows.Text(window.Content,
+        "No forsaken powers found in this world.", 20f, Windows.Dim, TextAlignmentOptions.Left).rectTransform,
         14f, 10f, window.RowWidth - 28f, 34f);
       y = 54f;
     }
-    DrabeDex.Windows.Done(window, y);
+    Windows.Done(window, y);
   }
 
   static void Row(Window w, Power power, float y, int index, bool ready, bool active)
@@ -219,15 +219,15 @@ public class Plugin : FentetorModule
       icon.color = new Color(1f, 1f, 1f, 0.3f);
 
     var title = Localization.instance.Localize(power.Effect.m_name);
-    var ownedColour = active ? DrabeDex.Windows.Gold : ready ? DrabeDex.Windows.Body : DrabeDex.Windows.Dim;
-    Windows.Place(Windows.Text(row, title, 24f, ownedColour, TextAlignmentOptions.Left).rectTransform,
+    var titleColour = active ? Windows.Gold : ready ? Windows.Body : Windows.Dim;
+    Windows.Place(Windows.Text(row, title, 24f, titleColour, TextAlignmentOptions.Left).rectTransform,
                   RowHeight, 8f, width - RowHeight - 190f, 32f);
 
     var trophy = power.Trophy != null ? Localization.instance.Localize(power.Trophy) : "its trophy";
     var state = active
                   ? "Your power now"
                   : ready ? "Its trophy hangs on the stone: click Choose" : "Not yet: hang the " + trophy + " on its stone";
-    Windows.Place(Windows.Text(row, state, 17f, active ? DrabeDex.Windows.Gold : DrabeDex.Windows.Dim, TextAlignmentOptions.Left).rectTransform,
+    Windows.Place(Windows.Text(row, state, 17f, active ? Windows.Gold : Windows.Dim, TextAlignmentOptions.Left).rectTransform,
                   RowHeight, 38f, width - RowHeight - 190f, 24f);
 
     // The effect's tooltip without its description, on one line; the description when nothing else is left.
@@ -242,7 +242,7 @@ public class Plugin : FentetorModule
     // If nothing is left after stripping, the description itself is shown instead.
     if (effects.Length == 0)
       effects = Localization.instance.Localize(prefix);
-    var text = Windows.Text(row, effects, 16f, ready ? DrabeDex.Windows.Body : DrabeDex.Windows.Dim, TextAlignmentOptions.TopLeft);
+    var text = Windows.Text(row, effects, 16f, ready ? Windows.Body : Windows.Dim, TextAlignmentOptions.TopLeft);
     text.textWrappingMode = TextWrappingModes.Normal;
     Windows.Place(text.rectTransform, RowHeight, 62f, width - RowHeight - 190f, 40f);
 
