@@ -15,7 +15,6 @@ public class Plugin : FentetorModule
   public const string Name = "Fentetor's Breeding Status";
   public const string Version = "1.0.2";
 
-  // the GUID of the original mod this one replaces
   void MigrateConfig()
   {
     // Reads a config from the older "welravan.valheim." prefix once, only if this module has no
@@ -54,7 +53,7 @@ public class Plugin : FentetorModule
     catch (Exception) { } // a hover text failing is nothing to get excited about
   }
 
-  static string? Status(Tameable tameable)
+  static string Status(Tameable tameable)
   {
     // Wild animals get no breeding lines.
     if (!tameable.IsTamed()) return null;

@@ -16,7 +16,6 @@ public class Plugin : FentetorModule
   public const string Name = "Fentetor's Floating Loot";
   public const string Version = "1.0.1";
 
-  // the GUID of the original mod this one replaces
   void MigrateConfig()
   {
     // Looks for a config file of the same name under the older "welravan.valheim." prefix, in the
@@ -36,7 +35,7 @@ public class Plugin : FentetorModule
 
   static HashSet<string> _excludedSet = new(StringComparer.OrdinalIgnoreCase);
 
-  static Floating? _template;
+  static Floating _template;
 
   void Awake()
   {
@@ -91,7 +90,7 @@ public class Plugin : FentetorModule
     fl.m_impactEffects = template.m_impactEffects;
   }
 
-  static Floating? Template()
+  static Floating Template()
   {
     // The first template found is cached; before ObjectDB exists this returns null without
     // caching.

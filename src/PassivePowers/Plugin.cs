@@ -113,7 +113,7 @@ public class Plugin : FentetorModule
   {
     // The patches stay, so the power key still starts nothing; without the flag, no endless power
     // is re-added.
-    _running = false; // The patches stay, but nothing refreshes.
+    _running = false;
     _powers.SettingChanged -= OnSettingChanged;
     _unlockedBy.SettingChanged -= OnSettingChanged;
 
