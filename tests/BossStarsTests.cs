@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J7 Boss Stars After Defeat, on Star Level System. Seeds: the first roll of InitState(2) is
+    // Boss Stars After Defeat, on Star Level System. Seeds: the first roll of InitState(2) is
     // 0.415, of 3 is 0.829 (then 0.859), of 6 is 0.073.
     public class BossStarsTests : Run
     {

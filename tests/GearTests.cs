@@ -7,7 +7,7 @@ using Type = ItemDrop.ItemData.ItemType;
 
 namespace Tests
 {
-    // Keep Loaded (J9), Safe Tames (J21), Tame Teleport (J22) and Cape Feather Fall (J19).
+    // Keep Loaded, Safe Tames, Tame Teleport and Cape Feather Fall.
     public class GearTests : Run
     {
         Player Play()

@@ -53,7 +53,7 @@ namespace Tests
         static List<GUI.Drawn> Labels() => GUI.DrawnThisFrame.Where(d => d.Kind == GUI.DrawKind.Label).ToList();
         static GUI.Drawn Label(string text) => Labels().Last(d => d.Text == text);
 
-        // ---- J6 Instant Loot ----
+        // ---- Instant Loot ----
 
         [Fact]
         public void InstantLootDropsAtOnceHoldsItThenListsThePickupsInACorner()
@@ -205,7 +205,7 @@ namespace Tests
             Assert.Equal("$msg_added Resin", MessageHud.instance.GetLastTopLeftMessage());
         }
 
-        // ---- J12 Floating Loot ----
+        // ---- Floating Loot ----
 
         GameObject Wood()
         {
@@ -258,7 +258,7 @@ namespace Tests
             Assert.Null(Drop(stone, 31f));
         }
 
-        // ---- J13 Breeding Status ----
+        // ---- Breeding Status ----
 
         GameObject _boar;
 
